@@ -1,0 +1,231 @@
+// Stand-in for the game's enemy behaviours: the behaviour bases (BehaviorBase, BasicAttackBehavior,
+// ContinuousBehaviorResult) and the attacks of the built-in enemies: the Gunjurer's WizardSpinShootBehavior,
+// the Skusket's SpinBulletsBehavior, the Baby Good Mimic's BabyGoodMimicAttackBehavior, a plain shot and a beam.
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum ContinuousBehaviorResult { Ongoing, Finished }
+
+public abstract class BehaviorBase
+{
+    protected AIActor m_aiActor;
+    protected AIAnimator m_aiAnimator;
+
+    internal BehaviorBase Copy() { return (BehaviorBase)MemberwiseClone(); }
+
+    internal virtual void Init(AIActor actor)
+    {
+        m_aiActor = actor;
+        m_aiAnimator = actor.GetComponent<AIAnimator>();
+    }
+
+    /// <summary>Called each frame while no attack runs; true starts this one, which then gets ContinuousUpdate
+    /// each frame until it answers Finished.</summary>
+    public virtual bool Update() { return false; }
+
+    public virtual ContinuousBehaviorResult ContinuousUpdate() { return ContinuousBehaviorResult.Finished; }
+
+    public virtual void EndContinuousUpdate() { }
+}
+
+public abstract class BasicAttackBehavior : BehaviorBase
+{
+    public float Cooldown = 2f;
+    protected float m_cooldownTimer;
+
+    /// <summary>Counts the cooldown down in the actor's time; true (and the cooldown restarts) when it is over.</summary>
+    public override bool Update()
+    {
+        m_cooldownTimer -= BraveTime.DeltaTime * m_aiActor.LocalTimeScale;
+        if (m_cooldownTimer > 0f) return false;
+        m_cooldownTimer = Cooldown;
+        return true;
+    }
+}
+
+/// <summary>Fires one bullet of the bank at the player.</summary>
+public class ShootBulletBehavior : BasicAttackBehavior
+{
+    public string BulletName = "default";
+
+    public override bool Update()
+    {
+        PlayerController player = GameManager.Instance.PrimaryPlayer;
+        if (!base.Update() || !player) return false;
+        Vector2 to = player.CenterPosition - m_aiActor.CenterPosition;
+        m_aiActor.bulletBank.Fire(BulletName, m_aiActor.CenterPosition, Mathf.Atan2(to.y, to.x) * Mathf.Rad2Deg);
+        return false;
+    }
+}
+
+/// <summary>Fires a beam and waits until it has ended.</summary>
+public class ShootBeamBehavior : BasicAttackBehavior
+{
+    public BasicBeamController BeamPrefab;
+    private BasicBeamController m_beam;
+
+    public override bool Update()
+    {
+        if (!base.Update()) return false;
+        m_beam = Object.Instantiate(BeamPrefab, m_aiActor.CenterPosition, Quaternion.identity);
+        m_beam.Owner = m_aiActor;
+        m_beam.gameObject.SetActive(true);
+        return true;
+    }
+
+    public override ContinuousBehaviorResult ContinuousUpdate()
+    {
+        return m_beam && m_beam.State != BasicBeamController.BeamState.Ended ? ContinuousBehaviorResult.Ongoing : ContinuousBehaviorResult.Finished;
+    }
+}
+
+/// <summary>Bullets spawned in a circle around the actor orbit it (angle advanced in the actor's time, the
+/// bullets steered there through their rigidbody velocity), then fly off outwards.</summary>
+static class OrbitingBullets
+{
+    internal static void Spawn(AIActor actor, List<Tuple<Projectile, float>> bullets, string bulletName, int count, float radius)
+    {
+        bullets.Clear();
+        for (int i = 0; i < count; i++)
+        {
+            float angle = 360f * i / count;
+            Projectile p = actor.bulletBank.Fire(bulletName, actor.CenterPosition + Dir(angle) * radius, angle);
+            p.ManualControl = true;
+            p.specRigidbody.Velocity = Vector2.zero;
+            bullets.Add(new Tuple<Projectile, float>(p, angle));
+        }
+    }
+
+    /// <summary>Advances the orbit; once the time is over the bullets are released along their angle and Finished.</summary>
+    internal static ContinuousBehaviorResult Update(AIActor actor, List<Tuple<Projectile, float>> bullets, ref float timer, float spinTime, float spinSpeed, float radius)
+    {
+        float dt = BraveTime.DeltaTime;
+        float actorDt = dt * actor.LocalTimeScale;
+        timer += actorDt;
+        bullets.RemoveAll(t => !t.First);
+        if (timer >= spinTime)
+        {
+            foreach (Tuple<Projectile, float> t in bullets)
+            {
+                t.First.ManualControl = false;
+                t.First.Direction = Dir(t.Second);
+            }
+            bullets.Clear();
+            return ContinuousBehaviorResult.Finished;
+        }
+        Vector2 center = actor.CenterPosition;
+        foreach (Tuple<Projectile, float> t in bullets)
+        {
+            t.Second += spinSpeed * actorDt;
+            Vector2 target = center + Dir(t.Second) * radius;
+            t.First.specRigidbody.Velocity = dt > 0f ? (target - (Vector2)t.First.transform.position) / dt : Vector2.zero;
+        }
+        return ContinuousBehaviorResult.Ongoing;
+    }
+
+    static Vector2 Dir(float degrees)
+    {
+        return new Vector2(Mathf.Cos(degrees * Mathf.Deg2Rad), Mathf.Sin(degrees * Mathf.Deg2Rad));
+    }
+}
+
+/// <summary>The Gunjurer's spin attack: a ring of bullets orbits it, then is shot outwards.</summary>
+public class WizardSpinShootBehavior : BasicAttackBehavior
+{
+    public string BulletName = "default";
+    public int NumBullets = 6;
+    public float BulletCircleRadius = 2f;
+    public float SpinSpeed = 180f;
+    public float SpinTime = 2f;
+    private List<Tuple<Projectile, float>> m_bulletPositions = new List<Tuple<Projectile, float>>();
+    private float m_spinTimer;
+
+    internal override void Init(AIActor actor)
+    {
+        base.Init(actor);
+        m_bulletPositions = new List<Tuple<Projectile, float>>();
+    }
+
+    public override bool Update()
+    {
+        if (!base.Update()) return false;
+        OrbitingBullets.Spawn(m_aiActor, m_bulletPositions, BulletName, NumBullets, BulletCircleRadius);
+        m_spinTimer = 0f;
+        return true;
+    }
+
+    public override ContinuousBehaviorResult ContinuousUpdate()
+    {
+        return OrbitingBullets.Update(m_aiActor, m_bulletPositions, ref m_spinTimer, SpinTime, SpinSpeed, BulletCircleRadius);
+    }
+}
+
+/// <summary>The Skusket's spinning bullets: a ring of bullets orbits it, then flies off outwards.</summary>
+public class SpinBulletsBehavior : BasicAttackBehavior
+{
+    public string BulletName = "default";
+    public int NumBullets = 4;
+    public float BulletCircleRadius = 1.5f;
+    public float SpinSpeed = 270f;
+    public float SpinTime = 1.5f;
+    private List<Tuple<Projectile, float>> m_bulletPositions = new List<Tuple<Projectile, float>>();
+    private float m_spinTimer;
+
+    internal override void Init(AIActor actor)
+    {
+        base.Init(actor);
+        m_bulletPositions = new List<Tuple<Projectile, float>>();
+    }
+
+    public override bool Update()
+    {
+        if (!base.Update()) return false;
+        OrbitingBullets.Spawn(m_aiActor, m_bulletPositions, BulletName, NumBullets, BulletCircleRadius);
+        m_spinTimer = 0f;
+        return true;
+    }
+
+    public override ContinuousBehaviorResult ContinuousUpdate()
+    {
+        return OrbitingBullets.Update(m_aiActor, m_bulletPositions, ref m_spinTimer, SpinTime, SpinSpeed, BulletCircleRadius);
+    }
+}
+
+/// <summary>The Baby Good Mimic companion's attack: NumberOfAttacks volleys in random directions, one every
+/// TimeBetweenAttacks, fired through the game's volley firing.</summary>
+public class BabyGoodMimicAttackBehavior : BasicAttackBehavior
+{
+    public string AttackAnimationName = "attack";
+    public int NumberOfAttacks = 3;
+    public float TimeBetweenAttacks = 0.25f;
+    public VFXPool ShootVFX = new VFXPool();
+    public ProjectileVolleyData Volley;
+    private float m_continuousElapsed;
+    private float m_continuousShotTimer;
+
+    public override bool Update()
+    {
+        if (!base.Update()) return false;
+        m_continuousElapsed = 0f;
+        m_continuousShotTimer = 0f;
+        return true;
+    }
+
+    public override ContinuousBehaviorResult ContinuousUpdate()
+    {
+        if (m_continuousElapsed > NumberOfAttacks * TimeBetweenAttacks) return ContinuousBehaviorResult.Finished;
+        m_continuousShotTimer -= BraveTime.DeltaTime;
+        if (m_continuousShotTimer <= 0f)
+        {
+            Vector2 vector = Random.insideUnitCircle.normalized;
+            float angle = Mathf.Atan2(vector.y, vector.x) * Mathf.Rad2Deg;
+            m_aiAnimator.FacingDirection = angle;
+            if (m_aiAnimator != null) m_aiAnimator.PlayUntilFinished(AttackAnimationName, true);
+            ShootVFX.SpawnAtPosition(m_aiActor.CenterPosition, angle);
+            VolleyUtility.FireVolley(Volley, m_aiActor.CenterPosition, vector, m_aiActor.CompanionOwner);
+            m_continuousShotTimer += TimeBetweenAttacks;
+        }
+        m_continuousElapsed += BraveTime.DeltaTime;
+        return ContinuousBehaviorResult.Ongoing;
+    }
+}
