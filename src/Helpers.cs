@@ -28,6 +28,10 @@ namespace CyreRex
         {
             return Array.IndexOf(Enum.GetNames(typeof(T)), x) >= 0;
         }
+        /// <summary>
+        /// The direct base type; null only for object itself and for interfaces.
+        /// </summary>
+        public static Type GetBaseType(this Type type) { return type.BaseType; }
 
     }
 }

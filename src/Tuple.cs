@@ -532,4 +532,163 @@ namespace CyreRex
             return new Tuple<T1,T2,T3,T4>(Item1, Item2, Item3, Item4);
         }
     }
+
+    /// <summary>
+    /// This is a mutable five-value tuple indexed 0 to 4.
+    /// </summary>
+    public class Tuple<T1, T2, T3, T4, T5> : ITuple
+    {
+        /// <summary>
+        /// Item 1 of the tuple.
+        /// </summary>
+        public T1 Item1;
+        /// <summary>
+        /// Item 2 of the tuple.
+        /// </summary>
+        public T2 Item2;
+        /// <summary>
+        /// Item 3 of the tuple.
+        /// </summary>
+        public T3 Item3;
+        /// <summary>
+        /// Item 4 of the tuple.
+        /// </summary>
+        public T4 Item4;
+        /// <summary>
+        /// Item 5 of the tuple.
+        /// </summary>
+        public T5 Item5;
+
+        /// <summary>
+        /// Initializes a new instance of the Tuple&lt;T1, T2, T3, T4, T5&gt; class.
+        /// </summary>
+        /// <param name="t1">The value of the tuple's first component.</param>
+        public Tuple(T1 t1, T2 t2, T3 t3, T4 t4, T5 t5)
+        {
+            Item1 = t1;
+            Item2 = t2;
+            Item3 = t3;
+            Item4 = t4;
+            Item5 = t5;
+        }
+
+        /// <summary>
+        /// The total number of values in the Tuple, including extended tuples if specified.
+        /// </summary>
+        /// <param name="autohandle_extended_tuples">If true, counts all non-ITuple values (including any containing ITuples)</param>
+        /// <returns></returns>
+        public int Count(bool autohandle_extended_tuples = true)
+        {
+            // Fixed at 5 fields.
+            return 5;
+        }
+        /// <summary>
+        /// Gets the type of a given item in the tuple.
+        /// </summary>
+        /// <param name="item">The item's index.</param>
+        /// <param name="autohandle_extended_tuples">If true, recursively checks tuples inside this tuple.</param>
+        /// <returns>The type of the item.</returns>
+        public Type ItemType(int item, bool autohandle_extended_tuples = true)
+        {
+            switch (item)
+            {
+                case 0:
+                    return typeof(T1);
+                case 1:
+                    return typeof(T2);
+                case 2:
+                    return typeof(T3);
+                case 3:
+                    return typeof(T4);
+                case 4:
+                    return typeof(T5);
+            }
+            throw new ArgumentOutOfRangeException("item", "Must be between 0-Count.");
+        }
+        /// <summary>
+        /// Gets the types of all items in the tuple. Sorted by the order they were passed in.
+        /// </summary>
+        /// <param name="autohandle_extended_tuples">If true, expands extended ITuples with correctly detected values.</param>
+        /// <returns></returns>
+        public Type[] ItemTypes(bool autohandle_extended_tuples = true)
+        {
+            return new Type[]
+            {
+                typeof(T1),
+                typeof(T2),
+                typeof(T3),
+                typeof(T4),
+                typeof(T5),
+            };
+        }
+        /// <summary>
+        /// Gets a given item in the tuple.
+        /// </summary>
+        /// <param name="item">The index of the item in the tuple.</param>
+        /// <param name="autohandle_extended_tuples">If true, recursively searches for items in sub-tuples.</param>
+        /// <returns>The item's value.</returns>
+        public object GetItem(int item, bool autohandle_extended_tuples = true)
+        {
+            switch (item)
+            {
+                case 0:
+                    return Item1;
+                case 1:
+                    return Item2;
+                case 2:
+                    return Item3;
+                case 3:
+                    return Item4;
+                case 4:
+                    return Item5;
+            }
+            throw new ArgumentOutOfRangeException("item", "Must be between 0-Count.");
+        }
+        /// <summary>
+        /// Sets a given item in the tuple to a given value. The item must already exist.
+        /// </summary>
+        /// <param name="item">The index of the item in the tuple.</param>
+        /// <param name="obj">The new value.</param>
+        /// <param name="autohandle_extended_tuples">If true, searches for the value inside extended tuples, and replaces it with an updated ITuple.</param>
+        public void SetItem(int item, object obj, bool autohandle_extended_tuples = true)
+        {
+            switch (item)
+            {
+                case 0:
+                    Item1 = (T1)obj;
+                    break;
+                case 1:
+                    Item2 = (T2)obj;
+                    break;
+                case 2:
+                    Item3 = (T3)obj;
+                    break;
+                case 3:
+                    Item4 = (T4)obj;
+                    break;
+                case 4:
+                    Item5 = (T5)obj;
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException("item", "Must be between 0-Count.");
+            }
+        }
+        /// <summary>
+        /// Returns true if any of the values in the tuple are ITuples. Does not look deeper into tuples that are inside tuples.
+        /// </summary>
+        /// <returns>True if there are extended tuples, false if there are not.</returns>
+        public bool HasExtendedTuple()
+        {
+            return false;
+        }
+        /// <summary>
+        /// Returns a clone of the current tuple.
+        /// </summary>
+        /// <returns></returns>
+        public ITuple Clone()
+        {
+            // This is a shallow copy of all five fields.
+            return new Tuple<T1, T2, T3, T4, T5>(Item1, Item2, Item3, Item4, Item5);
+        }
+    }
 }

@@ -7,6 +7,7 @@ namespace CyreRex.Streaming
     /// </summary>
     public enum ChatService
     {
+        None = -1,
         /// <summary>
         /// All is 0, so it can't be tested as a bit flag.
         /// </summary>

@@ -119,7 +119,7 @@ namespace CyreRex.Utilities {
                 if (t is FsmString) {
                     FsmString s = (FsmString) t;
                     Dictionary<string, StringTableManager.StringCollection> table = ReflectionHelpers.ReflectGetField<Dictionary<string, StringTableManager.StringCollection>>(typeof(StringTableManager), "m_coreTable", null);
-                    if (table.TryGetValue(s.RawValue?.ToString(), out StringTableManager.StringCollection collection)) {
+                    if (table.TryGetValue(s.RawValue?.ToString() ?? "", out StringTableManager.StringCollection collection)) {
                         // A complex collection lists every stored variant. A plain one shows its
                         // combined string with newlines escaped, so the entry stays on one line.
                         if (collection is StringTableManager.ComplexStringCollection cs) {

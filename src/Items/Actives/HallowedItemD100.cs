@@ -35,7 +35,7 @@ namespace CyreRex.Items.Actives
 
             Game.Items.Add(item.name, item);
             ETGMod.Databases.Items.Add(item, false, "ANY");
-            EnableDisableOptions.EnableNewItems.ManageItem(item);
+            Options.EnableDisableOptions.EnableNewItems.ManageItem(item);
 
             HallowedItemD100 item2 = CreateNewPrefab("d100i");
             ETGMod.Databases.Strings.Items.Set(item2.encounterTrackable.journalData.PrimaryDisplayName, "D100i");
@@ -53,7 +53,7 @@ namespace CyreRex.Items.Actives
 
             Game.Items.Add(item2.name, item2);
             ETGMod.Databases.Items.Add(item2, false, "ANY");
-            EnableDisableOptions.EnableNewItems.ManageItem(item2);
+            Options.EnableDisableOptions.EnableNewItems.ManageItem(item2);
 
             SpriteHelpers.AddSpriteToAmmonomicon(item.sprite.Collection, "hallowed:Sprites\\BindingOfIsaac\\Items\\D100_Icon");
         }

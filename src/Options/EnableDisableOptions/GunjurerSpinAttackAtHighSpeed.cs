@@ -59,9 +59,9 @@ namespace CyreRex.Options.EnableDisableOptions
             // update from the ones it newly adds.
             if (isHallowed)
             {
-                List<Tuple<Projectile, float>> pbpvol = ReflectionHelpers.ReflectGetField<List<Tuple<Projectile, float>>>(
+                List<global::Tuple<Projectile, float>> pbpvol = ReflectionHelpers.ReflectGetField<List<global::Tuple<Projectile, float>>>(
                     typeof(WizardSpinShootBehavior), "m_bulletPositions", self);
-                foreach (Tuple<Projectile, float> tproj in pbpvol)
+                foreach (global::Tuple<Projectile, float> tproj in pbpvol)
                 {
                     // The cast to UnityEngine.Object uses Unity's equality, so destroyed
                     // projectiles count as null and are skipped.
@@ -77,10 +77,10 @@ namespace CyreRex.Options.EnableDisableOptions
             if (!isHallowed)
                 return ret;
 
-            List<Tuple<Projectile, float>> cbpvol = ReflectionHelpers.ReflectGetField<List<Tuple<Projectile, float>>>(
+            List<global::Tuple<Projectile, float>> cbpvol = ReflectionHelpers.ReflectGetField<List<global::Tuple<Projectile, float>>>(
                 typeof(WizardSpinShootBehavior), "m_bulletPositions", self);
 
-            foreach (Tuple<Projectile, float> tproj in cbpvol)
+            foreach (global::Tuple<Projectile, float> tproj in cbpvol)
             {
                 if (tproj != null && (UnityEngine.Object)tproj.First != null)
                 {

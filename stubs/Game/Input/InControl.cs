@@ -1,0 +1,27 @@
+// Stand-in for the input library (InControl: PlayerAction, PlayerActionSet) and the game's action set
+// (GungeonActions). The device layer is not rebuilt: the input layer (or a test) sets PlayerAction.IsPressed.
+namespace InControl
+{
+    public class PlayerAction
+    {
+        public bool IsPressed { get; set; }
+    }
+
+    public class PlayerActionSet { }
+}
+
+public class GungeonActions : InControl.PlayerActionSet
+{
+    public enum GungeonActionType { Shoot }
+
+    public InControl.PlayerAction ShootAction = new InControl.PlayerAction();
+
+    public InControl.PlayerAction GetActionFromType(GungeonActionType type)
+    {
+        switch (type)
+        {
+            case GungeonActionType.Shoot: return ShootAction;
+            default: return null;
+        }
+    }
+}
