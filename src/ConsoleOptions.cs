@@ -4,6 +4,8 @@ using System.Linq;
 using System.Reflection;
 using CyreRex.Components;
 using CyreRex.Options;
+using CyreRex.Streaming;
+using CyreRex.Streaming.Services;
 using CyreRex.Utilities;
 
 namespace CyreRex
@@ -79,6 +81,7 @@ namespace CyreRex
             // A line whose first word is no unit's name reaches the group's own action.
             ConsoleCommandGroup group = ETGModConsole.Commands.AddGroup("cyrerex", Unknown);
             group.AddUnit("help", Help);
+            group.AddUnit("twitch-connect", TwitchConnect).AddUnit("twitch-disconnect", TwitchDisconnect);
             foreach (AOption option in OptionsByName.Values) group.AddUnit(option.GetOptionName(), option.ExecuteFromCommand);
             for (int i = 0; i < TuningValues.GetLength(0); i++)
             {
@@ -144,6 +147,28 @@ namespace CyreRex
             Options.Validate(true);
             if (field.Name == "ComponentAIActorJamHallow") AIActor_JamHallow.EnableDisableComponent(Options.ComponentAIActorJamHallow);
             Log("'" + name + "' set to: " + field.GetValue(Options));
+        }
+
+        /// <summary>
+        /// Connects to the channel's chat and registers it with the stream hub (made on first use);
+        /// a second connect replaces and closes the first. A channel without '#' gets one.
+        /// </summary>
+        private void TwitchConnect(string[] args)
+        {
+            if (args == null || args.Length != 3) { Log("Usage: cyrerex twitch-connect <username> <oauth-token> <channel>"); return; }
+            string channel = args[2].StartsWith("#") ? args[2] : "#" + args[2];
+            try { StreamIntegration.GetInstance().RegisterChatIntegrator(new TwitchIntegration(args[0], args[1], channel)); }
+            catch (Exception e) { Log("Error: Could not connect to Twitch chat: " + e.Message); return; }
+            Log("Connected to Twitch chat as '" + args[0] + "', joining '" + channel + "'.");
+        }
+
+        private void TwitchDisconnect(string[] args)
+        {
+            if (args != null && args.Length != 0) { Log("Usage: cyrerex twitch-disconnect"); return; }
+            AStreamChatIntegrator twitch = StreamIntegration.GetInstance().GetChatIntegrator(ChatService.Twitch);
+            if (twitch == null) { Log("Error: Not connected to Twitch chat!"); return; }
+            StreamIntegration.GetInstance().DeregisterChatIntegrator(twitch);
+            Log("Disconnected from Twitch chat.");
         }
 
         private static FieldInfo TuningField(int index) { return typeof(ModOptions).GetField(TuningValues[index, 1]); }

@@ -126,7 +126,7 @@ namespace CyreRex.ResourceData {
 			public int SpriteIdInCollection = -1;
 
 			public SpriteData(string name, string path) {
-				SpriteName = name;
+				SpriteName = name.Replace(Path.DirectorySeparatorChar, '\\');
 				ResourceName = path;
 			}
 			public SpriteData(string name, RuntimeAtlasSegmentExtended segment, RuntimeAtlasPageExtended page) {

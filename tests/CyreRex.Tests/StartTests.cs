@@ -10,7 +10,7 @@ namespace CyreRex.Tests
             Loader.Start();
             Assert.Contains("CyreRex.Init()", Loader.StartLog);
             Assert.Contains("CyreRex.Start()", Loader.StartLog);
-            foreach (string id in new[] { "d100", "d100i" })
+            foreach (string id in new[] { "d100", "d100i", "shoop_da_whoop" })
             {
                 PickupObject item = Gungeon.Game.Items.Get("gungeon:" + id);
                 Assert.NotNull(item);

@@ -1,9 +1,15 @@
 using System;
+using System.Reflection;
 
 namespace CyreRex.Options.EnableDisableOptions
 {
+    /// <summary>
+    /// Option that turns a boss rush the game starts into a Super Boss Rush.
+    /// </summary>
     public sealed class AddSuperBossRush : AEnableDisableOption
     {
+        private MonoMod.RuntimeDetour.Hook Hook_GameManager_set_CurrentGameMode = null;
+
         public override string GetOptionName()
         {
             return "add-super-boss-rush";
@@ -21,12 +27,32 @@ namespace CyreRex.Options.EnableDisableOptions
 
         protected override void EnableInternal()
         {
-            Console.WriteLine($"{nameof(AddSuperBossRush)}: Enabled.");
+            this.Hook_GameManager_set_CurrentGameMode = new MonoMod.RuntimeDetour.Hook(
+                typeof(GameManager).GetProperty("CurrentGameMode", BindingFlags.Instance | BindingFlags.Public).GetSetMethod(),
+                typeof(AddSuperBossRush).GetMethod("HookCall_GameManager_set_CurrentGameMode", BindingFlags.Instance | BindingFlags.NonPublic),
+                this);
         }
 
         protected override void DisableInternal()
         {
-            Console.WriteLine($"{nameof(AddSuperBossRush)}: Disabled.");
+            if (this.Hook_GameManager_set_CurrentGameMode != null)
+            {
+                this.Hook_GameManager_set_CurrentGameMode.Dispose();
+                this.Hook_GameManager_set_CurrentGameMode = null;
+            }
+        }
+
+        /// <summary>
+        /// Runs orig with the mode swapped: BOSSRUSH becomes SUPERBOSSRUSH, any other mode is kept.
+        /// </summary>
+        private void HookCall_GameManager_set_CurrentGameMode(Action<GameManager, GameManager.GameMode> orig, GameManager self, GameManager.GameMode value)
+        {
+            if (value == GameManager.GameMode.BOSSRUSH)
+            {
+                Console.WriteLine($"{nameof(AddSuperBossRush)}: Starting a Super Boss Rush instead of a Boss Rush.");
+                value = GameManager.GameMode.SUPERBOSSRUSH;
+            }
+            orig(self, value);
         }
     }
 }

@@ -259,9 +259,9 @@ Possible values: on (default), off";
                     default:
                         break;
                 }
-                // Only rooms whose special subcategory equals STANDARD_SHOP continue into the
-                // primary list; all others are dropped here.
-                if (room.area.PrototypeRoomSpecialSubcategory != PrototypeDungeonRoom.RoomSpecialSubCategory.STANDARD_SHOP)
+                // Rooms whose special subcategory equals STANDARD_SHOP are dropped here; all others
+                // continue into the primary list.
+                if (room.area.PrototypeRoomSpecialSubcategory == PrototypeDungeonRoom.RoomSpecialSubCategory.STANDARD_SHOP)
                 {
                     continue;
                 }

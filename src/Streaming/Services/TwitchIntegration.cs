@@ -39,11 +39,12 @@ namespace CyreRex.Streaming.Services
             GotWelcomeMessage
         }
 
-        public static string TwitchIp { get; } = "irc.chat.twitch.tv";
+        /// <summary>CYREREX_TWITCH_HOST and CYREREX_TWITCH_PORT_SSL, when set, point the client at another server.</summary>
+        public static string TwitchIp => Environment.GetEnvironmentVariable("CYREREX_TWITCH_HOST") ?? "irc.chat.twitch.tv";
 
         public static int TwitchPort { get; } = 6667;
 
-        public static int TwitchPortSsl { get; } = 6697;
+        public static int TwitchPortSsl => int.TryParse(Environment.GetEnvironmentVariable("CYREREX_TWITCH_PORT_SSL"), out int port) ? port : 6697;
 
         /// <summary>
         /// State for the send thread. The sent-time window is shared between the send thread and

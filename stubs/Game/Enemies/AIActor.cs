@@ -63,6 +63,11 @@ public class AIActor : GameActor
         m_isBlackPhantom = true;
     }
 
+    public void UnbecomeBlackPhantom()
+    {
+        m_isBlackPhantom = false;
+    }
+
     private void OnEngaged(bool isReinforcement)
     {
         m_hasBeenEngaged = true;

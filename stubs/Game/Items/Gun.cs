@@ -60,11 +60,12 @@ public class Gun : PickupObject, IPlayerInteractable
         return p;
     }
 
-    /// <summary>The reload button: starts a reload unless one is running; every press is reported.</summary>
+    /// <summary>The reload button: every press is reported (the one that starts a reload is not during it), then
+    /// a reload starts unless one is running.</summary>
     public void Reload()
     {
-        if (!m_isReloading) { m_isReloading = true; m_reloadElapsed = 0f; }
         OnReloadPressed?.Invoke(m_owner as PlayerController, this, true);
+        if (!m_isReloading) { m_isReloading = true; m_reloadElapsed = 0f; }
     }
 
     void Update()

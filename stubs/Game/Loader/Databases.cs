@@ -38,6 +38,7 @@ public class ItemDB
     /// ("ANY": the game's live gun or item loot table). Returns the id.</summary>
     public int Add(PickupObject value, bool updateSpriteCollections = false, string floor = "ANY")
     {
+        RewardManager rm = GameManager.Instance.RewardManager; // the game (and its loot tables) exists before a mod adds items
         List<PickupObject> objects = PickupObjectDatabase.Instance.Objects;
         int id = objects.Count;
         value.PickupObjectId = id;
@@ -47,10 +48,7 @@ public class ItemDB
         if (!ModLootPerFloor.TryGetValue(floor, out List<WeightedGameObject> list)) ModLootPerFloor[floor] = list = new List<WeightedGameObject>();
         list.Add(w);
         if (floor == "ANY")
-        {
-            RewardManager rm = GameManager.Instance.RewardManager;
             (value is Gun ? rm.GunsLootTable : rm.ItemsLootTable).defaultItemDrops.elements.Add(w);
-        }
         return id;
     }
 

@@ -103,7 +103,8 @@ public class ETGModConsole : ETGModMenu
         for (int i = 0; i < count; i++)
         {
             IntVector2 cell = room.GetRandomAvailableCell() ?? room.GetBestRewardLocation(new IntVector2(1, 1), RoomHandler.RewardLocationStyle.PlayerCenter, false);
-            AIActor.Spawn(prefab, cell, room);
+            AIActor a = AIActor.Spawn(prefab, cell, room);
+            Log("Spawned " + a.name + ": black phantom " + a.IsBlackPhantom + ", max health " + a.healthHaver.GetMaxHealth() + ", materials " + a.GetComponent<MeshRenderer>().sharedMaterials.Length);
         }
     }
 

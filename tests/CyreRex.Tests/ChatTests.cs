@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
+using ChatServer;
+using CyreRex.Streaming;
+using Xunit;
+using Priority = CyreRex.Streaming.OutgoingChatMessage.MessagePriority;
+
+namespace CyreRex.Tests
+{
+    /// <summary>
+    /// Connects the mod to a chat server stand-in on loopback, as a user does with `cyrerex twitch-connect`.
+    /// </summary>
+    internal static class Chat
+    {
+        [DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
+
+        static Chat()
+        {
+            // TLS on Linux reads the trust store from the native environment, once per process.
+            setenv("SSL_CERT_FILE", IrcChatServer.DefaultCertificatePemPath, 1);
+        }
+
+        /// <summary>What was printed while connecting, up to the connected notification.</summary>
+        public static string ConnectLog;
+
+        /// <summary>
+        /// Starts a chat server, points the mod at it and connects; returns once the account has joined the channel
+        /// (the connected notification shown).
+        /// </summary>
+        public static IrcChatServer Connect(string user = "streamer", string channel = "#chan")
+        {
+            Loader.Start();
+            GameUIRoot.Instance.notificationController.ForceHide();
+            IrcChatServer server = new IrcChatServer();
+            server.Start();
+            Environment.SetEnvironmentVariable("CYREREX_TWITCH_HOST", "localhost");
+            Environment.SetEnvironmentVariable("CYREREX_TWITCH_PORT_SSL", server.Port.ToString());
+            string said = Loader.Run($"cyrerex twitch-connect {user} oauth:token {channel}");
+            if (said.Contains("Error: Could not connect")) throw new InvalidOperationException(said);
+            ConnectLog = said + FramesUntil(o => o.Contains($"Connected to '{channel}'."));
+            return server;
+        }
+
+        public static void Disconnect(IrcChatServer server)
+        {
+            Loader.Run("cyrerex twitch-disconnect");
+            server?.Stop();
+        }
+
+        /// <summary>Runs frames until what is printed (by any thread) satisfies done, for at most 10 s; returns it.</summary>
+        public static string FramesUntil(Func<string, bool> done)
+        {
+            StringWriter sw = new StringWriter();
+            TextWriter sync = TextWriter.Synchronized(sw), old = Console.Out;
+            Console.SetOut(sync);
+            try
+            {
+                DateTime end = DateTime.UtcNow.AddSeconds(10);
+                string text;
+                do
+                {
+                    Loader.Frames(1);
+                    Thread.Sleep(10);
+                    lock (sync) text = sw.ToString();
+                } while (!done(text) && DateTime.UtcNow < end);
+                return text;
+            }
+            finally { Console.SetOut(old); File.AppendAllText("/tmp/chatrun/dbg.log", "=====FramesUntil\n" + sw.ToString()); }
+        }
+    }
+
+    public class ChatTests
+    {
+        [Fact]
+        public void J31_ConnectChatRateWindowAndDisconnect()
+        {
+            IrcChatServer server = Chat.Connect();
+            try
+            {
+                Assert.Contains("PASS oauth:token", server.ReceivedLines);
+                Assert.Contains("NICK streamer", server.ReceivedLines);
+                Assert.Contains("JOIN #chan", server.ReceivedLines);
+                Assert.Contains("Notification: Powered by Twitch! Connected to '#chan'.", Chat.ConnectLog);
+                Assert.NotNull(server.WaitForLine(l => l.StartsWith("PRIVMSG #chan :Gungeon has connected to Twitch chat!")));
+
+                server.Post("viewer", "hello game");
+                Assert.Contains("StreamIntegration: Message from chat: viewer: hello game", Chat.FramesUntil(o => o.Contains("viewer: hello game")));
+
+                // Window: the connected message and two echoes of the account's own messages; Lowest may fill 6 of 20.
+                server.Post("streamer", "own 1");
+                server.Post("streamer", "own 2");
+                Chat.FramesUntil(o => Regex.Matches(o, "Adding to rate limiter").Count == 2);
+                LinkedList<OutgoingChatMessage> batch = new LinkedList<OutgoingChatMessage>(
+                    Enumerable.Range(0, 8).Select(i => new OutgoingChatMessage(ChatService.Twitch, null, "low " + i, Priority.LowestPriority, true)));
+                batch.AddLast(new OutgoingChatMessage(ChatService.Twitch, null, "wait", Priority.LowestPriority, false));
+                StreamIntegration.GetInstance().SendMessages(batch);
+                Assert.NotNull(server.WaitForLine(l => l == "PRIVMSG #chan :low 2"));
+                StreamIntegration.GetInstance().SendMessage(new OutgoingChatMessage(ChatService.Twitch, null, "high", Priority.HighPriority, true));
+                string log = Chat.FramesUntil(o => server.ReceivedLines.Contains("PRIVMSG #chan :high"));
+                Assert.Contains("PRIVMSG #chan :high", server.ReceivedLines);
+                Assert.Equal(new[] { "low 0", "low 1", "low 2" }, server.ReceivedLines.Where(l => l.StartsWith("PRIVMSG #chan :low")).Select(l => l.Substring(15)));
+                Assert.DoesNotContain("PRIVMSG #chan :wait", server.ReceivedLines);
+                Assert.Contains("New messages: 1. Old messages: 1.", log); // "wait" is still queued
+
+                server.Stop();
+                Assert.Contains("Notification: Powered by Twitch! Disconnected from '#chan'.", Chat.FramesUntil(o => o.Contains("Disconnected from '#chan'.")));
+            }
+            finally { Chat.Disconnect(server); }
+        }
+
+        [Fact]
+        public void TwitchCommandsAnswerUsageOnWrongArgumentCounts()
+        {
+            Assert.Contains("Usage: cyrerex twitch-connect <username> <oauth-token> <channel>", Loader.Run("cyrerex twitch-connect streamer oauth:token"));
+            Assert.Contains("Usage: cyrerex twitch-disconnect", Loader.Run("cyrerex twitch-disconnect now"));
+            Assert.Contains("Error: Not connected to Twitch chat!", Loader.Run("cyrerex twitch-disconnect"));
+        }
+
+        [Fact]
+        public void J14_LongLineArrivesWholeAndMalformedLineIsReported()
+        {
+            IrcChatServer server = Chat.Connect();
+            try
+            {
+                string text = new string('x', 600);
+                server.Post("viewer", text);
+                Assert.Contains("Message from chat: viewer: " + text + "\n", Chat.FramesUntil(o => o.Contains("viewer: " + text)));
+                server.SendRaw("NOT-A-COMMAND #chan :x");
+                Assert.Contains("NetIrc2Modifications: parse result: MessageMalformed", Chat.FramesUntil(o => o.Contains("client closed.")));
+            }
+            finally { Chat.Disconnect(server); }
+        }
+
+        [Fact]
+        public void J14_WithModificationsOffALongLineClosesTheClient()
+        {
+            Loader.Run("cyrerex netirc2-modifications off");
+            IrcChatServer server = null;
+            try
+            {
+                server = Chat.Connect();
+                server.Post("viewer", "short");
+                server.Post("viewer", new string('x', 600));
+                string log = Chat.FramesUntil(o => o.Contains("client closed."));
+                Assert.Contains("Message from chat: viewer: short", log);
+                Assert.Contains("TwitchIntegration: Twitch IRC client closed.", log);
+                Assert.DoesNotContain("xxxxx", log);
+                Assert.DoesNotContain("NetIrc2Modifications", Chat.ConnectLog + log);
+            }
+            finally
+            {
+                Chat.Disconnect(server);
+                Loader.Run("cyrerex netirc2-modifications on");
+            }
+        }
+    }
+}
