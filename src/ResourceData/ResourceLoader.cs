@@ -483,7 +483,7 @@ namespace CyreRex.ResourceData {
 			for (int loop = 0; ; loop++) {
 				//Find a new texture that has not been exported.
 				Texture2D currentTarget = null;
-				List<ITuple> spriteEntries = new List<ITuple>();
+				var spriteEntries = new List<Tuple<string, int, int, int, int>>();
 				foreach (var sprite in BoundSprites) {
 					SpriteData data = sprite.Value;
 					if (exportedTextures.Contains(data.AtlasSegment.Page.Texture)) continue; //Skip textures already exported.

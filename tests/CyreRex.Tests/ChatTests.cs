@@ -53,14 +53,18 @@ namespace CyreRex.Tests
             server?.Stop();
         }
 
-        /// <summary>Runs frames until what is printed (by any thread) satisfies done, for at most 10 s; returns it.</summary>
-        public static string FramesUntil(Func<string, bool> done)
+        /// <summary>
+        /// Runs first, then frames until what is printed meanwhile (by any thread) satisfies done, for at most 10 s;
+        /// returns what was printed.
+        /// </summary>
+        public static string FramesUntil(Func<string, bool> done, Action first = null)
         {
             StringWriter sw = new StringWriter();
             TextWriter sync = TextWriter.Synchronized(sw), old = Console.Out;
             Console.SetOut(sync);
             try
             {
+                first?.Invoke();
                 DateTime end = DateTime.UtcNow.AddSeconds(10);
                 string text;
                 do
@@ -71,7 +75,7 @@ namespace CyreRex.Tests
                 } while (!done(text) && DateTime.UtcNow < end);
                 return text;
             }
-            finally { Console.SetOut(old); File.AppendAllText("/tmp/chatrun/dbg.log", "=====FramesUntil\n" + sw.ToString()); }
+            finally { Console.SetOut(old); }
         }
     }
 
@@ -89,27 +93,24 @@ namespace CyreRex.Tests
                 Assert.Contains("Notification: Powered by Twitch! Connected to '#chan'.", Chat.ConnectLog);
                 Assert.NotNull(server.WaitForLine(l => l.StartsWith("PRIVMSG #chan :Gungeon has connected to Twitch chat!")));
 
-                server.Post("viewer", "hello game");
-                Assert.Contains("StreamIntegration: Message from chat: viewer: hello game", Chat.FramesUntil(o => o.Contains("viewer: hello game")));
+                Assert.Contains("StreamIntegration: Message from chat: viewer: hello game",
+                    Chat.FramesUntil(o => o.Contains("viewer: hello game"), () => server.Post("viewer", "hello game")));
 
                 // Window: the connected message and two echoes of the account's own messages; Lowest may fill 6 of 20.
-                server.Post("streamer", "own 1");
-                server.Post("streamer", "own 2");
-                Chat.FramesUntil(o => Regex.Matches(o, "Adding to rate limiter").Count == 2);
+                Chat.FramesUntil(o => Regex.Matches(o, "Adding to rate limiter").Count == 2, () => { server.Post("streamer", "own 1"); server.Post("streamer", "own 2"); });
                 LinkedList<OutgoingChatMessage> batch = new LinkedList<OutgoingChatMessage>(
                     Enumerable.Range(0, 8).Select(i => new OutgoingChatMessage(ChatService.Twitch, null, "low " + i, Priority.LowestPriority, true)));
-                batch.AddLast(new OutgoingChatMessage(ChatService.Twitch, null, "wait", Priority.LowestPriority, false));
+                batch.AddLast(new OutgoingChatMessage(ChatService.Twitch, null, "must wait", Priority.LowestPriority, false));
                 StreamIntegration.GetInstance().SendMessages(batch);
                 Assert.NotNull(server.WaitForLine(l => l == "PRIVMSG #chan :low 2"));
-                StreamIntegration.GetInstance().SendMessage(new OutgoingChatMessage(ChatService.Twitch, null, "high", Priority.HighPriority, true));
-                string log = Chat.FramesUntil(o => server.ReceivedLines.Contains("PRIVMSG #chan :high"));
-                Assert.Contains("PRIVMSG #chan :high", server.ReceivedLines);
+                string log = Chat.FramesUntil(o => server.ReceivedLines.Contains("PRIVMSG #chan :high first"),
+                    () => StreamIntegration.GetInstance().SendMessage(new OutgoingChatMessage(ChatService.Twitch, null, "high first", Priority.HighPriority, true)));
+                Assert.Contains("PRIVMSG #chan :high first", server.ReceivedLines);
                 Assert.Equal(new[] { "low 0", "low 1", "low 2" }, server.ReceivedLines.Where(l => l.StartsWith("PRIVMSG #chan :low")).Select(l => l.Substring(15)));
-                Assert.DoesNotContain("PRIVMSG #chan :wait", server.ReceivedLines);
-                Assert.Contains("New messages: 1. Old messages: 1.", log); // "wait" is still queued
+                Assert.DoesNotContain("PRIVMSG #chan :must wait", server.ReceivedLines);
+                Assert.Contains("New messages: 1. Old messages: 1.", log); // "must wait" is still queued
 
-                server.Stop();
-                Assert.Contains("Notification: Powered by Twitch! Disconnected from '#chan'.", Chat.FramesUntil(o => o.Contains("Disconnected from '#chan'.")));
+                Assert.Contains("Notification: Powered by Twitch! Disconnected from '#chan'.", Chat.FramesUntil(o => o.Contains("Disconnected from '#chan'."), server.Stop));
             }
             finally { Chat.Disconnect(server); }
         }
@@ -129,10 +130,8 @@ namespace CyreRex.Tests
             try
             {
                 string text = new string('x', 600);
-                server.Post("viewer", text);
-                Assert.Contains("Message from chat: viewer: " + text + "\n", Chat.FramesUntil(o => o.Contains("viewer: " + text)));
-                server.SendRaw("NOT-A-COMMAND #chan :x");
-                Assert.Contains("NetIrc2Modifications: parse result: MessageMalformed", Chat.FramesUntil(o => o.Contains("client closed.")));
+                Assert.Contains("Message from chat: viewer: " + text + "\n", Chat.FramesUntil(o => o.Contains("viewer: " + text), () => server.Post("viewer", text)));
+                Assert.Contains("NetIrc2Modifications: parse result: MessageMalformed", Chat.FramesUntil(o => o.Contains("client closed."), () => server.SendRaw("NOT-A-COMMAND #chan :x")));
             }
             finally { Chat.Disconnect(server); }
         }
@@ -145,9 +144,8 @@ namespace CyreRex.Tests
             try
             {
                 server = Chat.Connect();
-                server.Post("viewer", "short");
-                server.Post("viewer", new string('x', 600));
-                string log = Chat.FramesUntil(o => o.Contains("client closed."));
+                string log = Chat.FramesUntil(o => o.Contains("client closed.") && o.Contains("viewer: short"),
+                    () => { server.Post("viewer", "short"); server.Post("viewer", new string('x', 600)); });
                 Assert.Contains("Message from chat: viewer: short", log);
                 Assert.Contains("TwitchIntegration: Twitch IRC client closed.", log);
                 Assert.DoesNotContain("xxxxx", log);

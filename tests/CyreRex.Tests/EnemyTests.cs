@@ -43,8 +43,8 @@ public class EnemyTests : IDisposable
     public void Dispose()
     {
         foreach (PassiveItem p in given) UnityEngine.Object.Destroy(Player.DropPassiveItem(p).gameObject);
-        foreach (Projectile p in UnityEngine.Object.FindObjectsOfType<Projectile>()) if (spawned.Contains(p.Owner as AIActor)) UnityEngine.Object.Destroy(p.gameObject);
-        foreach (BasicBeamController b in UnityEngine.Object.FindObjectsOfType<BasicBeamController>()) if (spawned.Contains(b.Owner as AIActor)) UnityEngine.Object.Destroy(b.gameObject);
+        foreach (Projectile p in UnityEngine.Object.FindObjectsOfType<Projectile>()) if (p.Owner is AIActor o && spawned.Contains(o)) UnityEngine.Object.Destroy(p.gameObject);
+        foreach (BasicBeamController b in UnityEngine.Object.FindObjectsOfType<BasicBeamController>()) if (b.Owner is AIActor o && spawned.Contains(o)) UnityEngine.Object.Destroy(b.gameObject);
         foreach (AIActor a in spawned) if (a) UnityEngine.Object.Destroy(a.gameObject);
         foreach (string line in new[] { "all-cursed On", "all-hallowed On", "hallowed-enemy-movement-speed-scale 1.75", "component-aiactor-jam-hallow On",
             "fix-skusket-spin-attack-at-high-speed on", "fix-gunjurer-spin-attack-at-high-speed on", "fix-enemy-lasers-at-high-speed on", "change-transmogrifications on" })
@@ -180,7 +180,7 @@ public class EnemyTests : IDisposable
     {
         var on = SpinAttack("skusket", "fix-skusket-spin-attack-at-high-speed", "on");
         var off = SpinAttack("skusket", "fix-skusket-spin-attack-at-high-speed", "off");
-        Assert.True(on.orbitError < 0.01f, "orbit error " + on.orbitError);
+        Assert.True(on.orbitError < 0.001f, "orbit error " + on.orbitError);
         Assert.Equal(7f * 1.75f, on.releasedSpeed, 2);
         Assert.Equal(7f, off.releasedSpeed, 2);
     }
@@ -190,7 +190,7 @@ public class EnemyTests : IDisposable
     {
         var on = SpinAttack("gunjurer", "fix-gunjurer-spin-attack-at-high-speed", "on");
         var off = SpinAttack("gunjurer", "fix-gunjurer-spin-attack-at-high-speed", "off");
-        Assert.True(on.orbitError < 0.01f, "orbit error " + on.orbitError);
+        Assert.True(on.orbitError < 0.001f, "orbit error " + on.orbitError);
         Assert.Equal(8f * 1.75f, on.releasedSpeed, 2);
         Assert.Equal(8f, off.releasedSpeed, 2);
     }

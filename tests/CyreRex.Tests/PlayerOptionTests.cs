@@ -93,6 +93,7 @@ public class PlayerOptionTests
         int alive = shots.Count(p => p);
         shots.ForEach(p => Object.Destroy(p ? p.gameObject : null));
         RemoveGun(gun);
+        Loader.Frames(1);
         return alive;
     }
 
@@ -147,8 +148,8 @@ public class PlayerOptionTests
         finally
         {
             Loader.Run("cyrerex change-chance-bullets on");
-            item.Drop(player);
-            Object.Destroy(item.gameObject);
+            item.Drop(player).TriggerDestruction();
+            Loader.Frames(1);
         }
     }
 
@@ -206,6 +207,7 @@ public class PlayerOptionTests
             ClearInput(input);
             player.activeItems.Remove(shield);
             Object.Destroy(shield.gameObject);
+            Loader.Frames(1);
         }
     }
 
@@ -235,6 +237,7 @@ public class PlayerOptionTests
             ClearInput(input);
             foreach (Gun g in player.inventory.AllGuns.ToArray()) RemoveGun(g);
             LootEngine.GiveItemToPlayer(PickupObjectDatabase.GetById(10), player);
+            Loader.Frames(1);
         }
     }
 
@@ -272,6 +275,7 @@ public class PlayerOptionTests
         {
             Loader.Run("cyrerex allow-turbo-gun-reload-bonus-on-attack on");
             RemoveGun(gun);
+            Loader.Frames(1);
         }
     }
 
@@ -309,6 +313,7 @@ public class PlayerOptionTests
         {
             Loader.Run("cyrerex prevent-babygoodmimic-bullets-challenge-modifiers on");
             ChallengeManager.SetChallengeMode(ChallengeModeType.None);
+            Loader.Frames(1);
         }
     }
 }

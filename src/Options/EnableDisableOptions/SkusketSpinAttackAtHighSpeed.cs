@@ -70,7 +70,7 @@ namespace CyreRex.Options.EnableDisableOptions
                 }
                 if (before.Contains(proj) && after.Contains(proj))
                 {
-                    ;
+                    proj.specRigidbody.Velocity = proj.specRigidbody.Velocity / speed_multiplier;
                 }
             }
 
