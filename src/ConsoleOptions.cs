@@ -6,6 +6,7 @@ using CyreRex.Components;
 using CyreRex.Options;
 using CyreRex.Streaming;
 using CyreRex.Streaming.Services;
+using CyreRex.Streaming.VotePool.VoteConfigurations;
 using CyreRex.Utilities;
 
 namespace CyreRex
@@ -82,6 +83,7 @@ namespace CyreRex
             ConsoleCommandGroup group = ETGModConsole.Commands.AddGroup("cyrerex", Unknown);
             group.AddUnit("help", Help);
             group.AddUnit("twitch-connect", TwitchConnect).AddUnit("twitch-disconnect", TwitchDisconnect);
+            group.AddUnit("vote-on-chest-and-boss-drops", VoteOnChestAndBossDropsCommand);
             foreach (AOption option in OptionsByName.Values) group.AddUnit(option.GetOptionName(), option.ExecuteFromCommand);
             for (int i = 0; i < TuningValues.GetLength(0); i++)
             {
@@ -169,6 +171,16 @@ namespace CyreRex
             if (twitch == null) { Log("Error: Not connected to Twitch chat!"); return; }
             StreamIntegration.GetInstance().DeregisterChatIntegrator(twitch);
             Log("Disconnected from Twitch chat.");
+        }
+
+        /// <summary>
+        /// Switches chat voting on chest and boss drops: on starts the "drop" pool, off closes it.
+        /// </summary>
+        private void VoteOnChestAndBossDropsCommand(string[] args)
+        {
+            if (args == null || args.Length != 1 || !args[0].TryToEnum(out ModOptions.EnableOption value)) { Log("Usage: cyrerex vote-on-chest-and-boss-drops on|off"); return; }
+            VoteOnChestAndBossDrops.SetEnabled(value);
+            Log("'vote-on-chest-and-boss-drops' set to: " + VoteOnChestAndBossDrops.GetEnabled());
         }
 
         private static FieldInfo TuningField(int index) { return typeof(ModOptions).GetField(TuningValues[index, 1]); }

@@ -33,6 +33,7 @@ public class DumpTests
         var marker = new GameObject("dump_marker");
         string all = Loader.Capture(() => OtherUtilities.LogDumpAllResources(true));
         Assert.Contains("]=<UnityEngine.GameObject>{" + marker.GetInstanceID() + "} name='dump_marker'", all);
+        UnityEngine.Object.DestroyImmediate(marker);
         int n = Regex.Matches(all, @"^UnityEngine\.Resources\[\d+\]=", RegexOptions.Multiline).Count;
         Assert.Equal(2, Times(all, "Of " + n + " objects, " + n + " were real and 0 were null."));
 

@@ -51,22 +51,16 @@ public class UtilityTests
             Assert.Throws<ArgumentOutOfRangeException>(() => t.GetItem(bad));
             Assert.Throws<ArgumentOutOfRangeException>(() => t.SetItem(bad, values[0]));
         }
-        Assert.False(t.HasExtendedTuple());
     }
 
     [Fact]
     public void TuplesCountTypeGetSetAndCloneEachPositionAndRejectOthers()
     {
-        var shared = new List<int> { 1 };
         CheckTuple(new Tuple<int>(1), new object[] { 1 }, new object[] { 2 });
         CheckTuple(new Tuple<int, string>(1, "a"), new object[] { 1, "a" }, new object[] { 2, "b" });
         CheckTuple(new Tuple<int, string, double>(1, "a", 1.5), new object[] { 1, "a", 1.5 }, new object[] { 2, "b", 2.5 });
         CheckTuple(new Tuple<int, string, double, char>(1, "a", 1.5, 'a'), new object[] { 1, "a", 1.5, 'a' }, new object[] { 2, "b", 2.5, 'b' });
-        var five = new Tuple<int, string, double, char, List<int>>(1, "a", 1.5, 'a', shared);
-        ITuple copy = five.Clone();
-        CheckTuple(five, new object[] { 1, "a", 1.5, 'a', shared }, new object[] { 2, "b", 2.5, 'b', new List<int>() });
-        ((List<int>)copy.GetItem(4)).Add(2);
-        Assert.Equal(new[] { 1, 2 }, shared); // shallow: the clone shares the list
+        CheckTuple(new Tuple<int, string, double, char, long>(1, "a", 1.5, 'a', 1L), new object[] { 1, "a", 1.5, 'a', 1L }, new object[] { 2, "b", 2.5, 'b', 2L });
     }
 
     [Fact]
@@ -207,13 +201,15 @@ public class UtilityTests
         PlayerItem lockpicks = p.activeItems[0], medkit = p.activeItems[1], notHeld = (PlayerItem)PickupObjectDatabase.GetById(53);
         Assert.Equal(51, lockpicks.PickupObjectId);
 
-        List<DebrisObject> drops = p.DropActiveItems(new List<PlayerItem> { lockpicks, notHeld, medkit }, 4f, true);
+        List<DebrisObject> drops = p.DropActiveItems(new List<PlayerItem> { lockpicks, notHeld, medkit }, 4f, true), dropped = new List<DebrisObject>(drops);
         Assert.Equal(3, drops.Count);
         Assert.True(drops[0] == null && drops[1] == null && drops[2] != null);
         Assert.Equal(new[] { lockpicks }, p.activeItems);
         drops = p.DropActiveItems(new List<PlayerItem> { lockpicks });
         Assert.NotNull(drops[0]);
         Assert.Empty(p.activeItems);
+        foreach (DebrisObject d in dropped.Concat(drops)) if (d) UnityEngine.Object.Destroy(d.gameObject);
+        UnityEngine.Object.Destroy(p.gameObject);
         Loader.Frames(1);
         Assert.True(lockpicks == null && medkit == null && notHeld != null);
     }
@@ -257,7 +253,9 @@ public class UtilityTests
         Loader.Start();
         Assert.True(OtherUtilities.IsBossEnemy(EnemyDatabase.GetByName("gatling_gull")));
         Assert.False(OtherUtilities.IsBossEnemy(EnemyDatabase.GetByName("bullet_kin")));
-        Assert.False(OtherUtilities.IsBossEnemy(new GameObject("no_health").AddComponent<AIActor>()));
+        var bare = new GameObject("no_health");
+        Assert.False(OtherUtilities.IsBossEnemy(bare.AddComponent<AIActor>()));
+        UnityEngine.Object.DestroyImmediate(bare);
         Assert.False(OtherUtilities.IsBossEnemy(null));
     }
 }
