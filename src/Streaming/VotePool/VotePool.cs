@@ -453,7 +453,7 @@ namespace CyreRex.Streaming.VotePool
                     removeVote.VoteOptions.Remove(winningOptionString);
                     if (removeVote.VoteOptions.Count <= 0) { VotesByUser.Remove(removeVote.UserName); }
                 }
-                VotesByOption.Remove(winningOptionString);
+                VotesByOption.Remove(winningOptionString); VoteOptions.Remove(winningOptionString);
             }
             // The winner's other selections are also withdrawn when winners may not vote again, or
             // when clearing is requested. Otherwise those selections could still win later.
