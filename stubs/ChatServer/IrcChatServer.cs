@@ -70,11 +70,11 @@ namespace ChatServer
             }
         }
 
-        /// <summary>Sends a viewer's chat line to the members of the channel (of every channel when null).</summary>
-        public void Post(string viewer, string text, string channel = null)
+        /// <summary>Sends a viewer's chat line to the members of every channel.</summary>
+        public void Post(string viewer, string text)
         {
             lock (_lock)
-                foreach (string c in _clients.SelectMany(x => x.Channels).Distinct().Where(c => channel == null || c == channel).ToList())
+                foreach (string c in _clients.SelectMany(x => x.Channels).Distinct().ToList())
                     SendToChannel(c, $":{viewer}!{viewer}@localhost PRIVMSG {c} :{text}", null);
         }
 
@@ -85,10 +85,10 @@ namespace ChatServer
                 foreach (Client client in _clients) Send(client, line);
         }
 
-        /// <summary>The first received line that matches, waiting up to the timeout; null if none came.</summary>
-        public string WaitForLine(Func<string, bool> match, int timeoutMilliseconds = 10000)
+        /// <summary>The first received line that matches, waiting up to 10 s; null if none came.</summary>
+        public string WaitForLine(Func<string, bool> match)
         {
-            DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMilliseconds);
+            DateTime end = DateTime.UtcNow.AddSeconds(10);
             lock (_received)
             {
                 while (true)

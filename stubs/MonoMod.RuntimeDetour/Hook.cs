@@ -12,7 +12,7 @@ using HarmonyLib;
 
 namespace MonoMod.RuntimeDetour
 {
-    public class Hook : IDisposable
+    public class Hook
     {
         private static readonly Harmony harmony = new Harmony("MonoMod.RuntimeDetour.Hook");
         private static readonly Dictionary<MethodBase, List<Hook>> active = new Dictionary<MethodBase, List<Hook>>();

@@ -114,42 +114,40 @@ namespace NetIrc2
         {
             IrcIdentity source = statement.Source;
             IrcString[] p = statement.Parameters.ToArray();
-            IrcString P(int i) => i < p.Length ? p[i] : null;
-            IrcString[] List(int i) => P(i)?.Split((byte)',', int.MaxValue) ?? new IrcString[0];
+            IrcString text = p.Length > 1 ? p[1] : null;
             string command = ((string)statement.Command).ToUpperInvariant();
             switch (command)
             {
                 case "PING": IrcCommand("PONG", p); break;
-                case "PONG": Raise(GotPingReply, new PingReplyEventArgs(source, P(p.Length - 1))); break;
-                case "001": Raise(GotWelcomeMessage, new SimpleMessageEventArgs(P(p.Length - 1))); break;
-                case "JOIN": Raise(GotJoinChannel, new JoinLeaveEventArgs(source, List(0))); break;
-                case "PART": Raise(GotLeaveChannel, new JoinLeaveEventArgs(source, List(0))); break;
-                case "QUIT": Raise(GotUserQuit, new QuitEventArgs(source, P(0))); break;
-                case "NICK": Raise(GotNameChange, new NameChangeEventArgs(source, P(0))); break;
-                case "KICK": Raise(GotUserKicked, new KickEventArgs(source, P(0), P(1), P(2))); break;
-                case "MODE": Raise(GotMode, new ModeEventArgs(source, P(0), P(1), p.Skip(2).ToArray())); break;
-                case "TOPIC": Raise(GotChannelTopicChange, new ChannelTopicChangeEventArgs(source, P(0), P(1))); break;
-                case "INVITE": Raise(GotInvitation, new InvitationEventArgs(source, P(0), P(1))); break;
+                case "PONG": Raise(GotPingReply, new PingReplyEventArgs()); break;
+                case "001": Raise(GotWelcomeMessage, new SimpleMessageEventArgs()); break;
+                case "JOIN": Raise(GotJoinChannel, new JoinLeaveEventArgs()); break;
+                case "PART": Raise(GotLeaveChannel, new JoinLeaveEventArgs()); break;
+                case "QUIT": Raise(GotUserQuit, new QuitEventArgs()); break;
+                case "NICK": Raise(GotNameChange, new NameChangeEventArgs()); break;
+                case "KICK": Raise(GotUserKicked, new KickEventArgs()); break;
+                case "MODE": Raise(GotMode, new ModeEventArgs()); break;
+                case "TOPIC": Raise(GotChannelTopicChange, new ChannelTopicChangeEventArgs()); break;
+                case "INVITE": Raise(GotInvitation, new InvitationEventArgs()); break;
                 case "321": Raise(GotChannelListBegin); break;
-                case "322": Raise(GotChannelListEntry, new ChannelListEntryEventArgs(P(1), int.TryParse((string)P(2), out int users) ? users : 0, P(3))); break;
+                case "322": Raise(GotChannelListEntry, new ChannelListEntryEventArgs()); break;
                 case "323": Raise(GotChannelListEnd); break;
-                case "353": Raise(GotNameListReply, new NameListReplyEventArgs(P(2), P(3)?.Split((byte)' ', int.MaxValue))); break;
-                case "366": Raise(GotNameListEnd, new NameListEndEventArgs(P(1))); break;
+                case "353": Raise(GotNameListReply, new NameListReplyEventArgs()); break;
+                case "366": Raise(GotNameListEnd, new NameListEndEventArgs()); break;
                 case "375": Raise(GotMotdBegin); break;
-                case "372": Raise(GotMotdText, new SimpleMessageEventArgs(P(1))); break;
+                case "372": Raise(GotMotdText, new SimpleMessageEventArgs()); break;
                 case "376": Raise(GotMotdEnd); break;
                 case "PRIVMSG":
                 case "NOTICE":
                     // A CTCP ACTION (\x01ACTION text\x01) in a PRIVMSG is a chat action ("/me").
-                    string text = (string)P(1) ?? "";
-                    if (command == "PRIVMSG" && text.StartsWith("\u0001ACTION "))
-                        Raise(GotChatAction, new ChatMessageEventArgs(source, P(0), text.Substring(8).TrimEnd('\u0001')));
+                    string s = (string)text ?? "";
+                    if (command == "PRIVMSG" && s.StartsWith("\u0001ACTION "))
+                        Raise(GotChatAction, new ChatMessageEventArgs(source, s.Substring(8).TrimEnd('\u0001')));
                     else
-                        Raise(command == "PRIVMSG" ? GotMessage : GotNotice, new ChatMessageEventArgs(source, P(0), P(1)));
+                        Raise(command == "PRIVMSG" ? GotMessage : GotNotice, new ChatMessageEventArgs(source, text));
                     break;
                 default:
-                    if (int.TryParse(command, out int code) && code >= 400 && code < 600)
-                        Raise(GotIrcError, new IrcErrorEventArgs(code, statement));
+                    if (int.TryParse(command, out int code) && code >= 400 && code < 600) Raise(GotIrcError, new IrcErrorEventArgs());
                     break;
             }
         }

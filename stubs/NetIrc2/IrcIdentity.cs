@@ -3,12 +3,9 @@ namespace NetIrc2
 {
     public sealed class IrcIdentity
     {
-        public IrcString Nickname { get; private set; }
-
         public IrcString Username { get; private set; }
 
-        public IrcString Hostname { get; private set; }
-
+        /// <summary>False when the nick, a given user or a given host is empty, or the text has a space.</summary>
         public static bool TryParse(IrcString @string, ref IrcIdentity identity)
         {
             if (@string == null) return false;
@@ -17,19 +14,11 @@ namespace NetIrc2
             int bang = text.IndexOf('!');
             if (bang > at && at >= 0) bang = -1;
             int nickEnd = bang >= 0 ? bang : at >= 0 ? at : text.Length;
-            IrcIdentity parsed = new IrcIdentity
-            {
-                Nickname = text.Substring(0, nickEnd),
-                Username = bang >= 0 ? text.Substring(bang + 1, (at >= 0 ? at : text.Length) - bang - 1) : null,
-                Hostname = at >= 0 ? text.Substring(at + 1) : null,
-            };
-            if (parsed.Nickname.Length == 0 || parsed.Username?.Length == 0 || parsed.Hostname?.Length == 0 || text.IndexOf(' ') >= 0)
+            string username = bang >= 0 ? text.Substring(bang + 1, (at >= 0 ? at : text.Length) - bang - 1) : null;
+            if (nickEnd == 0 || username == "" || at == text.Length - 1 || text.IndexOf(' ') >= 0)
                 return false;
-            identity = parsed;
+            identity = new IrcIdentity { Username = username };
             return true;
         }
-
-        public override string ToString() =>
-            (string)Nickname + (Username != null ? "!" + (string)Username : "") + (Hostname != null ? "@" + (string)Hostname : "");
     }
 }

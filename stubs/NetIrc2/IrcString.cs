@@ -54,13 +54,6 @@ namespace NetIrc2
 
         public override bool Equals(object obj) => obj is IrcString other && ((ReadOnlySpan<byte>)_bytes).SequenceEqual(other._bytes);
 
-        public override int GetHashCode()
-        {
-            HashCode hash = new HashCode();
-            hash.AddBytes(_bytes);
-            return hash.ToHashCode();
-        }
-
         public static bool operator ==(IrcString a, IrcString b) => a is null ? b is null : a.Equals(b);
 
         public static bool operator !=(IrcString a, IrcString b) => !(a == b);

@@ -21,8 +21,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Console.WriteLine(message); }
-        public static void LogWarning(object message) { Console.WriteLine(message); }
         public static void LogError(object message) { Console.WriteLine(message); }
         public static void LogException(Exception exception) { Console.WriteLine(exception); }
     }
@@ -30,7 +28,6 @@ namespace UnityEngine
     public static class Resources
     {
         /// <summary>Every live object of the type, inactive ones and prefabs included (destroyed ones not).</summary>
-        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.LiveObjects().Where(o => type.IsInstanceOfType(o) && !o.destroyed).ToArray(); }
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray(); }
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.LiveObjects().OfType<T>().Where(o => !o.destroyed).ToArray(); }
     }
 }

@@ -11,8 +11,6 @@ namespace UnityEngine
         [NonSerialized] bool m_active = true;
         [NonSerialized] readonly Transform m_transform;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -21,7 +19,6 @@ namespace UnityEngine
 
         public Transform transform { get { return m_transform; } }
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
         public bool activeSelf { get { return m_active; } }
         public bool activeInHierarchy { get { return m_active && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy); } }
 
@@ -48,9 +45,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return components.OfType<T>().FirstOrDefault(); }
         public Component GetComponent(Type type) { return components.FirstOrDefault(type.IsInstanceOfType); }
-        public T[] GetComponents<T>() { return components.OfType<T>().ToArray(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return SelfAndDescendants().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray(); }
+        public T GetComponentInChildren<T>() { return SelfAndDescendants().Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).FirstOrDefault(); }
 
         public T GetComponentInParent<T>()
         {
@@ -108,7 +103,7 @@ namespace UnityEngine
 
         static GameObject CloneShell(GameObject original, Dictionary<Object, Object> map)
         {
-            GameObject go = new GameObject(original.name) { tag = original.tag, layer = original.layer, m_active = original.m_active };
+            GameObject go = new GameObject(original.name) { tag = original.tag, m_active = original.m_active };
             map[original] = go;
             map[original.m_transform] = go.m_transform;
             go.m_transform.localPosition = original.m_transform.localPosition;
@@ -129,14 +124,11 @@ namespace UnityEngine
 
         public GameObject gameObject { get { return m_gameObject; } }
         public Transform transform { get { return m_gameObject?.transform; } }
-        public string tag { get { return m_gameObject.tag; } set { m_gameObject.tag = value; } }
+        public string tag { get { return m_gameObject.tag; } }
 
         public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return m_gameObject.GetComponent(type); }
-        public T[] GetComponents<T>() { return m_gameObject.GetComponents<T>(); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { return m_gameObject.GetComponentInChildren<T>(includeInactive); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return m_gameObject.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInParent<T>() { return m_gameObject.GetComponentInParent<T>(); }
+        public T GetComponentInChildren<T>() { return m_gameObject.GetComponentInChildren<T>(); }
 
         /// <summary>The GameObject became active (Awake once, then OnEnable) or inactive (OnDisable).</summary>
         internal virtual void Activate(bool on)
@@ -190,12 +182,7 @@ namespace UnityEngine
     /// <summary>Stand-in for the engine's ScriptableObject: a data object outside any GameObject.</summary>
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject { return (T)CreateInstance(typeof(T)); }
-
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            return Wake((ScriptableObject)Activator.CreateInstance(type, true));
-        }
+        public static T CreateInstance<T>() where T : ScriptableObject { return (T)Wake((T)Activator.CreateInstance(typeof(T), true)); }
 
         static ScriptableObject Wake(ScriptableObject so)
         {

@@ -73,8 +73,6 @@ namespace UnityEngine
 
         // ---- Instantiate ----
 
-        public static Object Instantiate(Object original) { return CloneAny(original); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Place(CloneAny(original), position, rotation); }
         public static T Instantiate<T>(T original) where T : Object { return (T)CloneAny(original); }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Place(CloneAny(original), position, rotation); }
 
@@ -136,13 +134,7 @@ namespace UnityEngine
 
         // ---- Find ----
 
-        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType(typeof(T)).Cast<T>().ToArray(); }
-        public static T FindObjectOfType<T>() where T : Object { return FindObjectsOfType<T>().FirstOrDefault(); }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return LiveObjects().Where(o => type.IsInstanceOfType(o) && !o.destroyed && IsActiveObject(o)).ToArray();
-        }
+        public static T[] FindObjectsOfType<T>() where T : Object { return LiveObjects().OfType<T>().Where(o => !o.destroyed && IsActiveObject(o)).ToArray(); }
 
         static bool IsActiveObject(Object o)
         {
@@ -170,12 +162,12 @@ namespace UnityEngine
         }
 
         /// <summary>Calls a message; an exception is logged (as the engine does) and does not stop the frame.</summary>
-        internal static object SendMessageTo(object target, string message)
+        internal static void SendMessageTo(object target, string message)
         {
             MethodInfo m = FindMessage(target.GetType(), message);
-            if (m == null) return null;
-            try { return m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, null, null); }
-            catch (Exception e) { Debug.LogException(e); return null; }
+            if (m == null) return;
+            try { m.Invoke(target, BindingFlags.DoNotWrapExceptions, null, null, null); }
+            catch (Exception e) { Debug.LogException(e); }
         }
     }
 }

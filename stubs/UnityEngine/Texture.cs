@@ -5,15 +5,15 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point }
+    public enum TextureFormat { ARGB32 = 5 }
 
     public class Texture : Object
     {
         internal int m_width, m_height;
         public int width { get { return m_width; } }
         public int height { get { return m_height; } }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public FilterMode filterMode { get; set; }
     }
 
     public class Texture2D : Texture
@@ -21,10 +21,9 @@ namespace UnityEngine
         Color32[] pixels;
         int w { get { return m_width; } }
         int h { get { return m_height; } }
-        public TextureFormat format { get; private set; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Reinitialize(width, height); }
+        public Texture2D(int width, int height) { Reinitialize(width, height); }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { Reinitialize(width, height); }
 
         internal void Reinitialize(int width, int height, Color32[] data = null)
         {
@@ -37,42 +36,25 @@ namespace UnityEngine
         public Color GetPixel(int x, int y) { return pixels[Index(x, y)]; }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color; }
         public Color32[] GetPixels32() { return (Color32[])pixels.Clone(); }
-        public void SetPixels32(Color32[] colors) { Check(colors.Length, w * h); Array.Copy(colors, pixels, pixels.Length); }
-        public Color[] GetPixels() { return GetPixels(0, 0, w, h); }
-        public void SetPixels(Color[] colors) { SetPixels(0, 0, w, h, colors); }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckBlock(x, y, blockWidth, blockHeight);
-            var result = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) result[j * blockWidth + i] = pixels[(y + j) * w + x + i];
-            return result;
-        }
+        public Color[] GetPixels() { return Array.ConvertAll(pixels, c => (Color)c); }
 
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
-            CheckBlock(x, y, blockWidth, blockHeight);
-            Check(colors.Length, blockWidth * blockHeight);
+            if (x < 0 || y < 0 || blockWidth < 0 || blockHeight < 0 || x + blockWidth > w || y + blockHeight > h)
+                throw new ArgumentException("Texture rectangle is out of bounds (" + x + "," + y + "," + blockWidth + "," + blockHeight + ") on " + w + "x" + h);
+            if (colors.Length < blockWidth * blockHeight)
+                throw new ArgumentException("Array size must be at least " + blockWidth * blockHeight + ", is " + colors.Length);
             for (int j = 0; j < blockHeight; j++)
                 for (int i = 0; i < blockWidth; i++) pixels[(y + j) * w + x + i] = colors[j * blockWidth + i];
         }
 
-        void CheckBlock(int x, int y, int bw, int bh)
-        {
-            if (x < 0 || y < 0 || bw < 0 || bh < 0 || x + bw > w || y + bh > h)
-                throw new ArgumentException("Texture rectangle is out of bounds (" + x + "," + y + "," + bw + "," + bh + ") on " + w + "x" + h);
-        }
-
-        static void Check(int got, int need) { if (got < need) throw new ArgumentException("Array size must be at least " + need + ", is " + got); }
-
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        public void Apply() { }
     }
 
     public static class ImageConversion
     {
         /// <summary>Decodes a PNG (or JPG) into the texture, resizing it; false (texture unchanged) if the data is not an image.</summary>
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             StbImageSharp.ImageResult img;
             try { img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }

@@ -24,9 +24,7 @@ namespace UnityEngine
             set { localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value; }
         }
 
-        public Transform parent { get { return m_parent; } set { SetParent(value); } }
-
-        public void SetParent(Transform parent) { SetParent(parent, true); }
+        public Transform parent { get { return m_parent; } set { SetParent(value, true); } }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

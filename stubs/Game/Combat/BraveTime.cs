@@ -20,6 +20,4 @@ public static class BraveTime
     public static void SetTimeScaleMultiplier(float multiplier, GameObject source) { s_multipliers[source] = multiplier; }
 
     public static void ClearMultiplier(GameObject source) { s_multipliers.Remove(source); }
-
-    public static void ClearAllMultipliers() { s_multipliers.Clear(); }
 }

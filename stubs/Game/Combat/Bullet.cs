@@ -5,8 +5,6 @@ namespace Brave.BulletScript
     public class Bullet
     {
         public float Speed { get; set; }
-        /// <summary>Direction in degrees.</summary>
-        public float Direction { get; set; }
         public float TimeScale { get; set; } = 1f;
     }
 }

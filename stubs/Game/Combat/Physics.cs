@@ -21,8 +21,6 @@ public class PixelCollider
     public int ManualOffsetX, ManualOffsetY, ManualDiameter;
     [NonSerialized] internal SpeculativeRigidbody m_body;
 
-    public PixelCollider() { }
-
     internal PixelCollider Copy() { return (PixelCollider)MemberwiseClone(); }
 
     /// <summary>Centre of the circle in world units: the body's position plus the pixel offset and radius.</summary>
@@ -39,10 +37,8 @@ public class PixelCollider
 
 public class SpeculativeRigidbody : BraveBehaviour
 {
-    public delegate void OnPreRigidbodyCollisionDelegate(SpeculativeRigidbody myRigidbody, PixelCollider myPixelCollider, SpeculativeRigidbody otherRigidbody, PixelCollider otherPixelCollider);
-
     public List<PixelCollider> PixelColliders = new List<PixelCollider>();
-    public OnPreRigidbodyCollisionDelegate OnPreRigidbodyCollision;
+    public Action<SpeculativeRigidbody, PixelCollider, SpeculativeRigidbody, PixelCollider> OnPreRigidbodyCollision;
 
     /// <summary>Units per second; projectiles move by it (see Projectile).</summary>
     public Vector2 Velocity { get; set; }

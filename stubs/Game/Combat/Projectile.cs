@@ -1,5 +1,5 @@
 // Stand-in for the game's projectiles: Projectile (a fired bullet that moves itself each frame), ProjectileData,
-// ProjectileVolleyData and the game's volley firing (VolleyUtility), and SpawnManager.SpawnProjectile.
+// ProjectileVolleyData and the game's volley firing (VolleyUtility), SpawnManager.SpawnProjectile and VFXPool.
 using System;
 using System.Collections.Generic;
 using Brave.BulletScript;
@@ -59,7 +59,7 @@ public class ProjectileVolleyData : ScriptableObject
 
 public static class VolleyUtility
 {
-    public static void FireVolley(ProjectileVolleyData volley, Vector2 position, Vector2 direction, GameActor owner, bool skipChallengeModifiers = false)
+    public static void FireVolley(ProjectileVolleyData volley, Vector2 position, Vector2 direction, GameActor owner)
     {
         float angle = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
         foreach (Projectile prefab in volley.projectiles)
@@ -67,7 +67,6 @@ public static class VolleyUtility
             Projectile p = SpawnManager.SpawnProjectile(prefab.gameObject, position, Quaternion.Euler(0f, 0f, angle)).GetComponent<Projectile>();
             p.Owner = owner;
             p.Shooter = owner ? owner.specRigidbody : null;
-            if (skipChallengeModifiers) ChallengeManager.LeaveProjectileAlone(p);
         }
     }
 }
@@ -86,18 +85,8 @@ public static class SpawnManager
     }
 }
 
-[Serializable]
 public class VFXPool
 {
-    public List<GameObject> effects = new List<GameObject>();
-
-    public void SpawnAtPosition(Vector3 position, float zRotation = 0f, Transform parent = null)
-    {
-        foreach (GameObject effect in effects)
-        {
-            GameObject go = UnityEngine.Object.Instantiate(effect, position, Quaternion.Euler(0f, 0f, zRotation));
-            if (parent != null) go.transform.parent = parent;
-            go.SetActive(true);
-        }
-    }
+    /// <summary>Shows the pool's visual effect at the position (nothing is drawn in the stand-in).</summary>
+    public void SpawnAtPosition(Vector3 position, float zRotation = 0f, Transform parent = null) { }
 }

@@ -15,8 +15,8 @@ static class EnemyContent
         Enemy("gatling_gull", "919e4bb128394d10986b67a1e68b1ff8", 600f, true, material, bullet, 12f, new ShootBulletBehavior { Cooldown = 0.5f });
         Enemy("det", "ac986dabc5a24adab11d48a4bccf4cb1", 20f, false, material, bullet, 9f, new ShootBeamBehavior { BeamPrefab = NewBeamPrefab("DetBeam", 1f, 0.5f, 1.5f, 0.5f) });
         Enemy("x_det", "48d74b9c65f44b888a94f9e093554977", 30f, false, material, bullet, 9f, new ShootBeamBehavior { BeamPrefab = NewBeamPrefab("XDetBeam", 1.5f, 0.75f, 2f, 0.5f) });
-        Enemy("gunjurer", "43714eb8dfdc40a1a30d1dfe81d025d0", 25f, false, material, bullet, 8f, new WizardSpinShootBehavior());
-        Enemy("skusket", "447bcad81b1e434e8815a5a6a72eaf09", 5f, false, material, bullet, 7f, new SpinBulletsBehavior());
+        Enemy("gunjurer", "43714eb8dfdc40a1a30d1dfe81d025d0", 25f, false, material, bullet, 8f, new WizardSpinShootBehavior { NumBullets = 6, BulletCircleRadius = 2f, SpinSpeed = 180f, SpinTime = 2f });
+        Enemy("skusket", "447bcad81b1e434e8815a5a6a72eaf09", 5f, false, material, bullet, 7f, new SpinBulletsBehavior { NumBullets = 4, BulletCircleRadius = 1.5f, SpinSpeed = 270f, SpinTime = 1.5f });
 
         ProjectileVolleyData volley = ScriptableObject.CreateInstance<ProjectileVolleyData>();
         volley.projectiles.Add(NewProjectilePrefab("BabyGoodMimicBullet", 20f).GetComponent<Projectile>());

@@ -52,7 +52,6 @@ public static class BuiltInItems
     public static void Register(PickupObjectDatabase db)
     {
         tk2dSpriteCollectionData icons = new GameObject("ItemIcons").AddComponent<tk2dSpriteCollectionData>();
-        icons.spriteCollectionName = "ItemIcons";
         icons.spriteDefinitions = new tk2dSpriteDefinition[Table.Length];
         for (int i = 0; i < Table.Length; i++)
         {
@@ -81,7 +80,6 @@ public static class BuiltInItems
         ((PlayerItem)db.Objects[52]).consumable = true;
         ((PlayerItem)db.Objects[53]).consumable = true;
         ((PassiveItem)db.Objects[36]).passiveStatModifiers = new[] { StatModifier.Create(PlayerStats.StatType.Curse, StatModifier.ModifyMethod.ADDITIVE, 2f) };
-        ((PassiveItem)db.Objects[33]).passiveStatModifiers = new[] { StatModifier.Create(PlayerStats.StatType.Damage, StatModifier.ModifyMethod.MULTIPLICATIVE, 1.25f) };
         ((SpecialKeyItem)db.Objects[41]).keyType = SpecialKeyItem.SpecialKeyType.RESOURCEFUL_RAT_LAIR;
         ((BasicStatPickup)db.Objects[42]).IsMasteryToken = true;
         db.Objects[577].gameObject.AddComponent<RechargeGunModifier>();

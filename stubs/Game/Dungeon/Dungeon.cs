@@ -11,14 +11,8 @@ public struct IntVector2
     public IntVector2(int x, int y) { this.x = x; this.y = y; }
     public static IntVector2 One { get { return new IntVector2(1, 1); } }
     public static IntVector2 operator +(IntVector2 a, IntVector2 b) { return new IntVector2(a.x + b.x, a.y + b.y); }
-    public static IntVector2 operator -(IntVector2 a, IntVector2 b) { return new IntVector2(a.x - b.x, a.y - b.y); }
     public static IntVector2 operator *(IntVector2 a, int b) { return new IntVector2(a.x * b, a.y * b); }
-    public static bool operator ==(IntVector2 a, IntVector2 b) { return a.x == b.x && a.y == b.y; }
-    public static bool operator !=(IntVector2 a, IntVector2 b) { return !(a == b); }
-    public override bool Equals(object o) { return o is IntVector2 v && v == this; }
-    public override int GetHashCode() { return x * 7919 + y; }
     public Vector2 ToVector2() { return new Vector2(x, y); }
-    public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 
 public class TileIndices
@@ -28,12 +22,12 @@ public class TileIndices
 
 public class GlobalDungeonData
 {
-    public enum ValidTilesets { GUNGEON = 1, CASTLEGEON = 2, SEWERGEON = 4, CATHEDRALGEON = 8, MINEGEON = 16, CATACOMBGEON = 32, FORGEGEON = 64, HELLGEON = 128 }
+    public enum ValidTilesets { GUNGEON = 1, CASTLEGEON = 2 }
 }
 
 public class PrototypeDungeonRoom : ScriptableObject
 {
-    public enum RoomCategory { CONNECTOR, HUB, NORMAL, BOSS, REWARD, SPECIAL, SECRET, ENTRANCE, EXIT }
+    public enum RoomCategory { CONNECTOR, NORMAL, BOSS, REWARD, SPECIAL, SECRET, ENTRANCE, EXIT }
     public enum RoomNormalSubCategory { COMBAT, TRAP }
     public enum RoomSpecialSubCategory { UNSPECIFIED_SPECIAL, STANDARD_SHOP }
     public RoomCategory category;
@@ -52,7 +46,6 @@ namespace Dungeonator
 
     public class CellData
     {
-        public IntVector2 position;
         public CellType type;
         public bool isOccupied;
         public RoomHandler parentRoom;
@@ -83,7 +76,7 @@ namespace Dungeonator
             for (int x = 0; x < width; x++)
             {
                 cellData[x] = new CellData[height];
-                for (int y = 0; y < height; y++) cellData[x][y] = new CellData { position = new IntVector2(x, y), type = CellType.WALL };
+                for (int y = 0; y < height; y++) cellData[x][y] = new CellData { type = CellType.WALL };
             }
         }
 

@@ -8,7 +8,7 @@ namespace Dungeonator
 {
     public class RoomHandler
     {
-        public enum RewardLocationStyle { Original, CameraCenter, PlayerCenter }
+        public enum RewardLocationStyle { Original, PlayerCenter }
 
         public static List<IPlayerInteractable> unassignedInteractableObjects = new List<IPlayerInteractable>();
         public CellArea area;
@@ -24,11 +24,6 @@ namespace Dungeonator
         public string GetRoomName() { return area.prototypeRoom.name; }
 
         public IntVector2 Center { get { return area.basePosition + new IntVector2(area.dimensions.x / 2, area.dimensions.y / 2); } }
-
-        public bool ContainsPosition(IntVector2 p)
-        {
-            return p.x >= area.basePosition.x && p.y >= area.basePosition.y && p.x < area.basePosition.x + area.dimensions.x && p.y < area.basePosition.y + area.dimensions.y;
-        }
 
         /// <summary>True when every cell of the footprint at c lies in this room, is of a passable type and is free
         /// (and, unless near the perimeter is allowed, keeps one cell away from the room's edge).</summary>

@@ -82,11 +82,7 @@ public class AIActor : GameActor
 
         if (m_currentBehavior != null)
         {
-            if (m_currentBehavior.ContinuousUpdate() == ContinuousBehaviorResult.Finished)
-            {
-                m_currentBehavior.EndContinuousUpdate();
-                m_currentBehavior = null;
-            }
+            if (m_currentBehavior.ContinuousUpdate() == ContinuousBehaviorResult.Finished) m_currentBehavior = null;
             return;
         }
         foreach (BehaviorBase b in Behaviors)

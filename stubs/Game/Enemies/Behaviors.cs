@@ -1,6 +1,7 @@
 // Stand-in for the game's enemy behaviours: the behaviour bases (BehaviorBase, BasicAttackBehavior,
-// ContinuousBehaviorResult) and the attacks of the built-in enemies: the Gunjurer's WizardSpinShootBehavior,
-// the Skusket's SpinBulletsBehavior, the Baby Good Mimic's BabyGoodMimicAttackBehavior, a plain shot and a beam.
+// ContinuousBehaviorResult) and the attacks of the built-in enemies: the spin attacks (SpinAttackBehavior) of the
+// Gunjurer (WizardSpinShootBehavior) and the Skusket (SpinBulletsBehavior), the Baby Good Mimic's
+// BabyGoodMimicAttackBehavior, a plain shot and a beam.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -25,7 +26,6 @@ public abstract class BehaviorBase
 
     public virtual ContinuousBehaviorResult ContinuousUpdate() { return ContinuousBehaviorResult.Finished; }
 
-    public virtual void EndContinuousUpdate() { }
 }
 
 public abstract class BasicAttackBehavior : BehaviorBase
@@ -79,45 +79,61 @@ public class ShootBeamBehavior : BasicAttackBehavior
     }
 }
 
-/// <summary>Bullets spawned in a circle around the actor orbit it (angle advanced in the actor's time, the
-/// bullets steered there through their rigidbody velocity), then fly off outwards.</summary>
-static class OrbitingBullets
+/// <summary>The spin attacks: bullets spawned in a circle around the actor orbit it (angle advanced in the actor's
+/// time, the bullets steered there through their rigidbody velocity), then fly off outwards. Each enemy's kind
+/// declares its own ContinuousUpdate, so a hook on one kind leaves the other alone.</summary>
+public abstract class SpinAttackBehavior : BasicAttackBehavior
 {
-    internal static void Spawn(AIActor actor, List<Tuple<Projectile, float>> bullets, string bulletName, int count, float radius)
+    public string BulletName = "default";
+    public int NumBullets;
+    public float BulletCircleRadius, SpinSpeed, SpinTime;
+    private List<Tuple<Projectile, float>> m_bulletPositions = new List<Tuple<Projectile, float>>();
+    private float m_spinTimer;
+
+    internal override void Init(AIActor actor)
     {
-        bullets.Clear();
-        for (int i = 0; i < count; i++)
+        base.Init(actor);
+        m_bulletPositions = new List<Tuple<Projectile, float>>();
+    }
+
+    public override bool Update()
+    {
+        if (!base.Update()) return false;
+        m_bulletPositions.Clear();
+        for (int i = 0; i < NumBullets; i++)
         {
-            float angle = 360f * i / count;
-            Projectile p = actor.bulletBank.Fire(bulletName, actor.CenterPosition + Dir(angle) * radius, angle);
+            float angle = 360f * i / NumBullets;
+            Projectile p = m_aiActor.bulletBank.Fire(BulletName, m_aiActor.CenterPosition + Dir(angle) * BulletCircleRadius, angle);
             p.ManualControl = true;
             p.specRigidbody.Velocity = Vector2.zero;
-            bullets.Add(new Tuple<Projectile, float>(p, angle));
+            m_bulletPositions.Add(new Tuple<Projectile, float>(p, angle));
         }
+        m_spinTimer = 0f;
+        return true;
     }
 
     /// <summary>Advances the orbit; once the time is over the bullets are released along their angle and Finished.</summary>
-    internal static ContinuousBehaviorResult Update(AIActor actor, List<Tuple<Projectile, float>> bullets, ref float timer, float spinTime, float spinSpeed, float radius)
+    protected ContinuousBehaviorResult Spin()
     {
         float dt = BraveTime.DeltaTime;
-        float actorDt = dt * actor.LocalTimeScale;
-        timer += actorDt;
-        bullets.RemoveAll(t => !t.First);
-        if (timer >= spinTime)
+        float actorDt = dt * m_aiActor.LocalTimeScale;
+        m_spinTimer += actorDt;
+        m_bulletPositions.RemoveAll(t => !t.First);
+        if (m_spinTimer >= SpinTime)
         {
-            foreach (Tuple<Projectile, float> t in bullets)
+            foreach (Tuple<Projectile, float> t in m_bulletPositions)
             {
                 t.First.ManualControl = false;
                 t.First.Direction = Dir(t.Second);
             }
-            bullets.Clear();
+            m_bulletPositions.Clear();
             return ContinuousBehaviorResult.Finished;
         }
-        Vector2 center = actor.CenterPosition;
-        foreach (Tuple<Projectile, float> t in bullets)
+        Vector2 center = m_aiActor.CenterPosition;
+        foreach (Tuple<Projectile, float> t in m_bulletPositions)
         {
-            t.Second += spinSpeed * actorDt;
-            Vector2 target = center + Dir(t.Second) * radius;
+            t.Second += SpinSpeed * actorDt;
+            Vector2 target = center + Dir(t.Second) * BulletCircleRadius;
             t.First.specRigidbody.Velocity = dt > 0f ? (target - (Vector2)t.First.transform.position) / dt : Vector2.zero;
         }
         return ContinuousBehaviorResult.Ongoing;
@@ -130,65 +146,15 @@ static class OrbitingBullets
 }
 
 /// <summary>The Gunjurer's spin attack: a ring of bullets orbits it, then is shot outwards.</summary>
-public class WizardSpinShootBehavior : BasicAttackBehavior
+public class WizardSpinShootBehavior : SpinAttackBehavior
 {
-    public string BulletName = "default";
-    public int NumBullets = 6;
-    public float BulletCircleRadius = 2f;
-    public float SpinSpeed = 180f;
-    public float SpinTime = 2f;
-    private List<Tuple<Projectile, float>> m_bulletPositions = new List<Tuple<Projectile, float>>();
-    private float m_spinTimer;
-
-    internal override void Init(AIActor actor)
-    {
-        base.Init(actor);
-        m_bulletPositions = new List<Tuple<Projectile, float>>();
-    }
-
-    public override bool Update()
-    {
-        if (!base.Update()) return false;
-        OrbitingBullets.Spawn(m_aiActor, m_bulletPositions, BulletName, NumBullets, BulletCircleRadius);
-        m_spinTimer = 0f;
-        return true;
-    }
-
-    public override ContinuousBehaviorResult ContinuousUpdate()
-    {
-        return OrbitingBullets.Update(m_aiActor, m_bulletPositions, ref m_spinTimer, SpinTime, SpinSpeed, BulletCircleRadius);
-    }
+    public override ContinuousBehaviorResult ContinuousUpdate() { return Spin(); }
 }
 
 /// <summary>The Skusket's spinning bullets: a ring of bullets orbits it, then flies off outwards.</summary>
-public class SpinBulletsBehavior : BasicAttackBehavior
+public class SpinBulletsBehavior : SpinAttackBehavior
 {
-    public string BulletName = "default";
-    public int NumBullets = 4;
-    public float BulletCircleRadius = 1.5f;
-    public float SpinSpeed = 270f;
-    public float SpinTime = 1.5f;
-    private List<Tuple<Projectile, float>> m_bulletPositions = new List<Tuple<Projectile, float>>();
-    private float m_spinTimer;
-
-    internal override void Init(AIActor actor)
-    {
-        base.Init(actor);
-        m_bulletPositions = new List<Tuple<Projectile, float>>();
-    }
-
-    public override bool Update()
-    {
-        if (!base.Update()) return false;
-        OrbitingBullets.Spawn(m_aiActor, m_bulletPositions, BulletName, NumBullets, BulletCircleRadius);
-        m_spinTimer = 0f;
-        return true;
-    }
-
-    public override ContinuousBehaviorResult ContinuousUpdate()
-    {
-        return OrbitingBullets.Update(m_aiActor, m_bulletPositions, ref m_spinTimer, SpinTime, SpinSpeed, BulletCircleRadius);
-    }
+    public override ContinuousBehaviorResult ContinuousUpdate() { return Spin(); }
 }
 
 /// <summary>The Baby Good Mimic companion's attack: NumberOfAttacks volleys in random directions, one every

@@ -21,14 +21,10 @@ public class HealthHaver : BraveBehaviour
 
 public class AIAnimator : BraveBehaviour
 {
-    private string m_playingClip;
-
     public float FacingDirection { get; set; }
 
-    public void PlayUntilFinished(string name, bool suppressHitStates = false, string overrideHitState = null, float warpClipDuration = -1f, bool skipChildAnimators = false)
-    {
-        m_playingClip = name;
-    }
+    /// <summary>Plays the named clip once (nothing is drawn in the stand-in).</summary>
+    public void PlayUntilFinished(string name, bool suppressHitStates = false, string overrideHitState = null, float warpClipDuration = -1f, bool skipChildAnimators = false) { }
 }
 
 public class AIBulletBank : BraveBehaviour
@@ -63,8 +59,8 @@ public class AIBulletBank : BraveBehaviour
     public Projectile Fire(string name, Vector2 position, float direction)
     {
         Entry entry = Bullets.Find(e => e.Name == name);
-        Bullet bullet = new Bullet { Speed = entry.ProjectileData.speed, Direction = direction };
-        GameObject go = SpawnManager.SpawnProjectile(entry.BulletObject, position, Quaternion.Euler(0f, 0f, bullet.Direction));
+        Bullet bullet = new Bullet { Speed = entry.ProjectileData.speed };
+        GameObject go = SpawnManager.SpawnProjectile(entry.BulletObject, position, Quaternion.Euler(0f, 0f, direction));
         Projectile p = go.GetComponent<Projectile>();
         p.Owner = GetComponent<AIActor>();
         p.Shooter = specRigidbody;

@@ -36,10 +36,10 @@ public class PooledLinkedList<T>
         return node;
     }
 
-    public void Remove(LinkedListNode<T> node, bool returnToPool = true)
+    public void Remove(LinkedListNode<T> node)
     {
         list.Remove(node);
-        if (returnToPool) pool.Push(node);
+        pool.Push(node);
     }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for the input library (InControl: PlayerAction, PlayerActionSet) and the game's action set
+// Stand-in for the input library (InControl: PlayerAction) and the game's action set
 // (GungeonActions). The device layer is not rebuilt: the input layer (or a test) sets PlayerAction.IsPressed.
 namespace InControl
 {
@@ -6,11 +6,9 @@ namespace InControl
     {
         public bool IsPressed { get; set; }
     }
-
-    public class PlayerActionSet { }
 }
 
-public class GungeonActions : InControl.PlayerActionSet
+public class GungeonActions
 {
     public enum GungeonActionType { Shoot }
 

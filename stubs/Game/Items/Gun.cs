@@ -15,7 +15,6 @@ public class Gun : PickupObject, IPlayerInteractable
 {
     public StatModifier[] passiveStatModifiers = new StatModifier[0];
     public ProjectileModule DefaultModule = new ProjectileModule();
-    public float reloadTime = 1f;
     [NonSerialized] GameActor m_owner;
     [NonSerialized] bool m_isReloading;
     [NonSerialized] float m_reloadElapsed;
@@ -35,8 +34,6 @@ public class Gun : PickupObject, IPlayerInteractable
         player.inventory.AddGunToInventory(this, true);
         player.stats.RecalculateStats(player);
     }
-
-    internal void ClearOwner() { m_owner = null; m_isReloading = false; }
 
     /// <summary>Fires the module's projectile from the owner along the aim; the owner's items may swap the projectile first.</summary>
     public Projectile Attack()
@@ -68,9 +65,10 @@ public class Gun : PickupObject, IPlayerInteractable
         if (!m_isReloading) { m_isReloading = true; m_reloadElapsed = 0f; }
     }
 
+    /// <summary>A reload takes one second.</summary>
     void Update()
     {
-        if (m_isReloading && (m_reloadElapsed += BraveTime.DeltaTime) >= reloadTime) m_isReloading = false;
+        if (m_isReloading && (m_reloadElapsed += BraveTime.DeltaTime) >= 1f) m_isReloading = false;
     }
 }
 
@@ -82,13 +80,11 @@ public class MaxNumberAliveModifier : MonoBehaviour
 
 public class RechargeGunModifier : MonoBehaviour
 {
-    /// <summary>Damage bonus per reload press counted during one reload.</summary>
-    public float DamageBonusPerPress = 0.1f;
     [NonSerialized] private bool m_wasReloading;
     [NonSerialized] private int m_counter;
     [NonSerialized] Gun m_gun;
 
-    /// <summary>Damage multiplier earned by the presses of the last reload.</summary>
+    /// <summary>Damage multiplier earned by the presses of the last reload: 0.1 more per press.</summary>
     public float CurrentDamageMultiplier { get; private set; } = 1f;
 
     void Start()
@@ -109,7 +105,7 @@ public class RechargeGunModifier : MonoBehaviour
         if (m_wasReloading && m_gun && !m_gun.IsReloading)
         {
             m_wasReloading = false;
-            CurrentDamageMultiplier = 1f + DamageBonusPerPress * m_counter;
+            CurrentDamageMultiplier = 1f + 0.1f * m_counter;
         }
     }
 }

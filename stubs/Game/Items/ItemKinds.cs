@@ -19,20 +19,19 @@ public class BasicStatPickup : PassiveItem
 
 public class SpecialKeyItem : PassiveItem
 {
-    public enum SpecialKeyType { CASTLE_DUNGEON, RESOURCEFUL_RAT_LAIR }
+    public enum SpecialKeyType { RESOURCEFUL_RAT_LAIR }
     public SpecialKeyType keyType;
 }
 
-/// <summary>While its owner stands still, time slows (a BraveTime multiplier on the watch's object).</summary>
+/// <summary>While its owner stands still, time slows to a quarter (a BraveTime multiplier on the watch's object).</summary>
 public class SuperhotItem : PassiveItem
 {
-    public float TimeScaleWhileStill = 0.25f;
     [NonSerialized] private bool m_active;
 
     void Update()
     {
         bool still = m_owner && m_owner.specRigidbody && m_owner.specRigidbody.Velocity == Vector2.zero;
-        if (still && !m_active) { m_active = true; BraveTime.SetTimeScaleMultiplier(TimeScaleWhileStill, gameObject); }
+        if (still && !m_active) { m_active = true; BraveTime.SetTimeScaleMultiplier(0.25f, gameObject); }
         else if (!still && m_active) { m_active = false; BraveTime.ClearMultiplier(gameObject); }
     }
 

@@ -1,17 +1,13 @@
-// Stand-in for the mod loader's console (ETGModConsole, its menu base ETGModMenu, ConsoleCommandUnit and
-// ConsoleCommandGroup): command groups, dispatch of a typed line, Log to standard output, and the loader's
-// built-in commands give, spawn and chest.
+// Stand-in for the mod loader's console (ETGModConsole, ConsoleCommandUnit and ConsoleCommandGroup): command groups,
+// dispatch of a typed line, Log to standard output, and the loader's built-in commands give, spawn and chest.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Dungeonator;
 
-public class ETGModMenu { }
-
 public class ConsoleCommandUnit
 {
-    public string Name;
     public Action<string[]> CommandReference;
 }
 
@@ -20,25 +16,23 @@ public class ConsoleCommandGroup : ConsoleCommandUnit
     internal readonly Dictionary<string, ConsoleCommandUnit> Units = new Dictionary<string, ConsoleCommandUnit>();
     internal readonly Dictionary<string, ConsoleCommandGroup> Groups = new Dictionary<string, ConsoleCommandGroup>();
 
-    public ConsoleCommandGroup() { }
-
     /// <summary>Adds a command to this group; returns the group.</summary>
     public ConsoleCommandGroup AddUnit(string name, Action<string[]> action)
     {
-        Units[name] = new ConsoleCommandUnit { Name = name, CommandReference = action };
+        Units[name] = new ConsoleCommandUnit { CommandReference = action };
         return this;
     }
 
-    /// <summary>Adds a subgroup (with an optional action run when no unit of it matches); returns the subgroup.</summary>
-    public ConsoleCommandGroup AddGroup(string name, Action<string[]> action = null)
+    /// <summary>Adds a subgroup (with an action run when no unit of it matches); returns the subgroup.</summary>
+    public ConsoleCommandGroup AddGroup(string name, Action<string[]> action)
     {
-        ConsoleCommandGroup g = new ConsoleCommandGroup { Name = name, CommandReference = action };
+        ConsoleCommandGroup g = new ConsoleCommandGroup { CommandReference = action };
         Groups[name] = g;
         return g;
     }
 }
 
-public class ETGModConsole : ETGModMenu
+public class ETGModConsole
 {
     public static ConsoleCommandGroup Commands = new ConsoleCommandGroup();
     public static ETGModConsole Instance = new ETGModConsole();

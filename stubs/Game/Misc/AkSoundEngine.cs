@@ -1,29 +1,20 @@
-// Stand-in for the game's sound engine (AkSoundEngine, AKRESULT): soundbanks loaded from memory are kept by id;
-// posted events are logged (nothing is played).
+// Stand-in for the game's sound engine (AkSoundEngine, AKRESULT): soundbanks loaded from memory get the next id;
+// loads and posted events are logged (nothing is played).
 using System;
-using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using UnityEngine;
 
 public enum AKRESULT { AK_Success = 1, AK_Fail = 2 }
 
 public static class AkSoundEngine
 {
-    static readonly Dictionary<uint, KeyValuePair<string, byte[]>> banks = new Dictionary<uint, KeyValuePair<string, byte[]>>();
-    static uint lastPlayingId;
+    static uint lastBankId, lastPlayingId;
 
     public static AKRESULT LoadAndDecodeBankFromMemory(IntPtr in_InMemoryBankPtr, uint in_uInMemoryBankSize, bool decode, string name, bool is_language_specific, out uint out_bankID)
     {
         out_bankID = 0;
         if (in_InMemoryBankPtr == IntPtr.Zero || in_uInMemoryBankSize == 0) return AKRESULT.AK_Fail;
-        byte[] data = new byte[in_uInMemoryBankSize];
-        Marshal.Copy(in_InMemoryBankPtr, data, 0, data.Length);
-        lock (banks)
-        {
-            out_bankID = (uint)banks.Count + 1;
-            banks[out_bankID] = new KeyValuePair<string, byte[]>(name, data);
-        }
-        Console.WriteLine("AkSoundEngine: loaded bank '" + name + "' (" + data.Length + " bytes) as id " + out_bankID);
+        out_bankID = ++lastBankId;
+        Console.WriteLine("AkSoundEngine: loaded bank '" + name + "' (" + in_uInMemoryBankSize + " bytes) as id " + out_bankID);
         return AKRESULT.AK_Success;
     }
 

@@ -1,5 +1,4 @@
-// Stand-in for the game's saved progress (GameStatsManager, GungeonFlags, TrackedStats): flags, tracked stats and
-// encounter counts.
+// Stand-in for the game's saved progress (GameStatsManager, GungeonFlags, TrackedStats): flags and tracked stats.
 using System.Collections.Generic;
 
 public enum GungeonFlags { RETURNED_LIGHT, ITEMSPECIFIC_STOLE_BANKBAG, ITEMSPECIFIC_STOLE_BANKMASK, ITEMSPECIFIC_STOLE_DRILL }
@@ -11,7 +10,6 @@ public class GameStatsManager
     static GameStatsManager m_instance;
     readonly HashSet<GungeonFlags> flags = new HashSet<GungeonFlags>();
     readonly Dictionary<TrackedStats, float> stats = new Dictionary<TrackedStats, float>();
-    readonly Dictionary<string, int> encounters = new Dictionary<string, int>();
 
     public static GameStatsManager Instance { get { return m_instance ?? (m_instance = new GameStatsManager()); } }
 
@@ -23,10 +21,6 @@ public class GameStatsManager
 
     public void SetStat(TrackedStats stat, float value) { stats[stat] = value; }
 
-    /// <summary>Counts one more encounter of the tracked object.</summary>
-    public void SingleIncrementDifferentiator(EncounterTrackable et)
-    {
-        encounters.TryGetValue(et.name, out int n);
-        encounters[et.name] = n + 1;
-    }
+    /// <summary>The game counts one more encounter of the object here; nothing reads the counts, so none are kept.</summary>
+    public void SingleIncrementDifferentiator(EncounterTrackable et) { }
 }

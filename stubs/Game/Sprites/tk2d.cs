@@ -26,7 +26,6 @@ public class tk2dSpriteCollectionSize
 
 public class tk2dSpriteCollectionData : MonoBehaviour
 {
-    public string spriteCollectionName;
     public tk2dSpriteDefinition[] spriteDefinitions = new tk2dSpriteDefinition[0];
     public FilterMode textureFilterMode;
 
@@ -57,8 +56,6 @@ public class tk2dBaseSprite : BraveBehaviour
         collection = newCollection;
         _spriteId = newSpriteId;
     }
-
-    public void SetSprite(int newSpriteId) { SetSprite(collection, newSpriteId); }
 
     public tk2dSpriteDefinition GetCurrentSpriteDef()
     {

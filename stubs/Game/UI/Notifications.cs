@@ -31,14 +31,11 @@ public class NotificationParams
 {
     public string EncounterHeader;
     public string EncounterDescription;
-    public tk2dSpriteCollectionData SpriteCollection;
-    public int SpriteID;
-    public UINotificationController.NotificationColor Color;
 }
 
 public class UINotificationController : MonoBehaviour
 {
-    public enum NotificationColor { SILVER, GOLD, PURPLE }
+    public enum NotificationColor { SILVER, PURPLE }
 
     /// <summary>Frames a notification stays on screen.</summary>
     const int ShowFrames = 30;
@@ -53,9 +50,6 @@ public class UINotificationController : MonoBehaviour
         NotificationParams p = new NotificationParams();
         p.EncounterHeader = header;
         p.EncounterDescription = description;
-        p.SpriteCollection = collection;
-        p.SpriteID = spriteId;
-        p.Color = notifyColor;
         DoNotificationInternal(p);
     }
 

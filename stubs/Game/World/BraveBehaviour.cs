@@ -10,8 +10,6 @@ public class BraveBehaviour : MonoBehaviour
     public Renderer renderer { get { return GetComponent<Renderer>(); } }
     public SpeculativeRigidbody specRigidbody { get { return GetComponent<SpeculativeRigidbody>(); } }
     public HealthHaver healthHaver { get { return GetComponent<HealthHaver>(); } }
-    public AIActor aiActor { get { return GetComponent<AIActor>(); } }
-    public AIAnimator aiAnimator { get { return GetComponent<AIAnimator>(); } }
     public AIBulletBank bulletBank { get { return GetComponent<AIBulletBank>(); } }
     public EncounterTrackable encounterTrackable { get { return GetComponent<EncounterTrackable>(); } }
 

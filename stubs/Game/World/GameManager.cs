@@ -6,9 +6,9 @@ using System.Linq;
 using Dungeonator;
 using UnityEngine;
 
-public enum PlayableCharacters { Pilot, Convict, CoopCultist, Eevee }
+public enum PlayableCharacters { Pilot, Convict, Eevee }
 
-public enum CustomSynergyType { NONE, HUNT_FOR_THE_UPGRADES }
+public enum CustomSynergyType { HUNT_FOR_THE_UPGRADES }
 
 public class GameManager : BraveBehaviour
 {
@@ -38,7 +38,7 @@ public class GameManager : BraveBehaviour
     public Dungeon Dungeon { get; private set; }
     public Dungeon BestGenerationDungeonPrefab { get { return Dungeon; } }
     public PlayerController PrimaryPlayer { get; private set; }
-    public PlayerController SecondaryPlayer { get; private set; }
+    public PlayerController SecondaryPlayer { get; }
     public PlayerController[] AllPlayers { get { return new[] { PrimaryPlayer, SecondaryPlayer }.Where(p => p).ToArray(); } }
     public GameMode CurrentGameMode { get; set; }
     public GameType CurrentGameType { get { return SecondaryPlayer ? GameType.COOP_2_PLAYER : GameType.SINGLE_PLAYER; } }
@@ -50,13 +50,6 @@ public class GameManager : BraveBehaviour
     {
         IsFoyer = true;
         new GameObject("NPC_Sorceress").AddComponent<SorceressFoyerFsm>();
-    }
-
-    /// <summary>Adds the second player (coop), standing in the current room.</summary>
-    public PlayerController AddSecondaryPlayer(PlayableCharacters character = PlayableCharacters.CoopCultist)
-    {
-        if (!SecondaryPlayer) { SecondaryPlayer = PlayerController.Create("PlayerCoop", character, 1); PlacePlayers(); }
-        return SecondaryPlayer;
     }
 
     /// <summary>Loads the next floor: a newly generated dungeon; each player is placed in its entrance and told
@@ -98,8 +91,6 @@ public class ChallengeManager : MonoBehaviour
 {
     public static ChallengeManager Instance;
     public ChallengeModeType ChallengeMode;
-    /// <summary>Speed factor the active challenge modifier gives every projectile.</summary>
-    public float ProjectileSpeedMultiplier = 1.5f;
 
     public static bool CHALLENGE_MODE_ACTIVE { get { return Instance && Instance.ChallengeMode != ChallengeModeType.None; } }
     public static ChallengeModeType ChallengeModeType { get { return Instance ? Instance.ChallengeMode : ChallengeModeType.None; } }
@@ -116,11 +107,11 @@ public class ChallengeManager : MonoBehaviour
     /// <summary>Marks a projectile so that challenge modifiers leave it alone.</summary>
     public static void LeaveProjectileAlone(Projectile p) { s_leftAlone.Add(p); }
 
-    /// <summary>Called by the game for each projectile spawned: the active modifiers act on it.</summary>
+    /// <summary>Called by the game for each projectile spawned: the active modifier speeds it up by half.</summary>
     public static void HandleProjectile(Projectile p)
     {
         if (!CHALLENGE_MODE_ACTIVE || !p || s_leftAlone.Remove(p)) return;
-        p.Speed *= Instance.ProjectileSpeedMultiplier;
+        p.Speed *= 1.5f;
     }
 }
 

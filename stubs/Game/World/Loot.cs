@@ -9,9 +9,7 @@ using UnityEngine;
 public class WeightedGameObject
 {
     public GameObject rawGameObject;
-    public int pickupId = -1;
-    public float weight = 1f;
-    public GameObject gameObject { get { return rawGameObject ? rawGameObject : PickupObjectDatabase.GetById(pickupId)?.gameObject; } }
+    public GameObject gameObject { get { return rawGameObject; } }
 }
 
 public class WeightedGameObjectCollection
@@ -20,18 +18,13 @@ public class WeightedGameObjectCollection
 
     public void Add(WeightedGameObject w) { elements.Add(w); }
 
-    /// <summary>One object picked at random in proportion to the weights, skipping those the filter refuses; null if none is left.</summary>
+    /// <summary>One object picked at random (all weigh the same), skipping those the filter refuses; null if none is left.</summary>
     public GameObject SelectByWeight(Func<GameObject, bool> allowed = null, System.Random safeRandom = null)
     {
-        var pool = elements.Where(e => e != null && e.weight > 0 && e.gameObject && (allowed == null || allowed(e.gameObject))).ToList();
-        float total = pool.Sum(e => e.weight);
-        float roll = (safeRandom != null ? (float)safeRandom.NextDouble() : UnityEngine.Random.value) * total;
-        foreach (WeightedGameObject e in pool)
-        {
-            roll -= e.weight;
-            if (roll <= 0f) return e.gameObject;
-        }
-        return pool.Count > 0 ? pool[pool.Count - 1].gameObject : null;
+        var pool = elements.Where(e => e != null && e.gameObject && (allowed == null || allowed(e.gameObject))).ToList();
+        if (pool.Count == 0) return null;
+        float roll = (safeRandom != null ? (float)safeRandom.NextDouble() : UnityEngine.Random.value) * pool.Count;
+        return pool[Math.Clamp((int)Math.Ceiling(roll) - 1, 0, pool.Count - 1)].gameObject;
     }
 }
 

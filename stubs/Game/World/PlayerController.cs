@@ -97,9 +97,6 @@ public class PlayerController : GameActor
 
     /// <summary>The reload button is pressed.</summary>
     public void PressReload() { if (CurrentGun) CurrentGun.Reload(); }
-
-    /// <summary>The use button is pressed: the first active item is used.</summary>
-    public void PressUseItem() { if (activeItems.Count > 0) activeItems[0].Use(this); }
 }
 
 public class GunInventory

@@ -7,16 +7,15 @@ using UnityEngine;
 
 public class StatModifier
 {
-    public enum ModifyMethod { ADDITIVE, MULTIPLICATIVE }
+    public enum ModifyMethod { ADDITIVE }
 
     public PlayerStats.StatType statToBoost;
-    public ModifyMethod modifyType;
     public float amount;
     public bool ignoredForSaveData;
 
     public static StatModifier Create(PlayerStats.StatType targetStat, ModifyMethod method, float amount)
     {
-        return new StatModifier { statToBoost = targetStat, modifyType = method, amount = amount };
+        return new StatModifier { statToBoost = targetStat, amount = amount };
     }
 }
 
@@ -56,7 +55,7 @@ public class PlayerStats : MonoBehaviour
         return m_statValues[(int)stat];
     }
 
-    /// <summary>Current values = base values, plus each held item's additive modifiers, times its multiplicative ones.</summary>
+    /// <summary>Current values = base values plus the (additive) modifiers of each held item.</summary>
     public void RecalculateStats(PlayerController owner, bool force = false, bool isGlobal = false)
     {
         var values = new List<float>(BaseStatValues);
@@ -65,9 +64,7 @@ public class PlayerStats : MonoBehaviour
         foreach (PassiveItem p in owner.passiveItems) if (p && p.passiveStatModifiers != null) modifiers.AddRange(p.passiveStatModifiers);
         foreach (PlayerItem a in owner.activeItems) if (a && a.passiveStatModifiers != null) modifiers.AddRange(a.passiveStatModifiers);
         foreach (StatModifier m in modifiers.Where(m => m != null && (int)m.statToBoost < values.Count))
-            if (m.modifyType == StatModifier.ModifyMethod.ADDITIVE) values[(int)m.statToBoost] += m.amount;
-        foreach (StatModifier m in modifiers.Where(m => m != null && (int)m.statToBoost < values.Count))
-            if (m.modifyType == StatModifier.ModifyMethod.MULTIPLICATIVE) values[(int)m.statToBoost] *= m.amount;
+            values[(int)m.statToBoost] += m.amount;
         m_statValues = values;
     }
 

@@ -33,11 +33,9 @@ public class RewardManager : ScriptableObject
     public GenericLootTable GunsLootTable;
     public GenericLootTable ItemsLootTable;
     public Chest D_Chest, C_Chest, B_Chest, A_Chest, S_Chest, Rainbow_Chest, Synergy_Chest;
-    public float BossItemVsGunChance = 0.5f;
-    FloorRewardData m_rewardData = new FloorRewardData();
 
-    public FloorRewardData CurrentRewardData { get { return m_rewardData; } }
-    private float ItemVsGunChanceBossReward { get { return BossItemVsGunChance; } }
+    public FloorRewardData CurrentRewardData { get; } = new FloorRewardData();
+    private float ItemVsGunChanceBossReward { get { return 0.5f; } }
 
     /// <summary>The game's reward setup: guns and items of qualities D to S in the two loot tables; a chest prefab
     /// per quality, each with its fixed loot table.</summary>
@@ -48,7 +46,7 @@ public class RewardManager : ScriptableObject
         rm.ItemsLootTable = CreateInstance<GenericLootTable>();
         foreach (PickupObject o in PickupObjectDatabase.Instance.Objects)
             if (o && o.quality >= PickupObject.ItemQuality.D && o.quality <= PickupObject.ItemQuality.S)
-                (o is Gun ? rm.GunsLootTable : rm.ItemsLootTable).defaultItemDrops.Add(new WeightedGameObject { rawGameObject = o.gameObject, pickupId = o.PickupObjectId });
+                (o is Gun ? rm.GunsLootTable : rm.ItemsLootTable).defaultItemDrops.Add(new WeightedGameObject { rawGameObject = o.gameObject });
         rm.D_Chest = Chest.CreatePrefab("Chest_Brown", PickupObject.ItemQuality.D, rm.ItemsLootTable);
         rm.C_Chest = Chest.CreatePrefab("Chest_Blue", PickupObject.ItemQuality.C, rm.ItemsLootTable);
         rm.B_Chest = Chest.CreatePrefab("Chest_Green", PickupObject.ItemQuality.B, rm.GunsLootTable);
@@ -140,8 +138,6 @@ public class Chest : DungeonPlaceableBehaviour
 
     public bool IsLocked { get; set; }
     public bool IsOpen { get; private set; }
-    /// <summary>The room whose minimap shows this chest.</summary>
-    public RoomHandler MinimapRoom { get; private set; }
 
     /// <summary>An inactive chest prefab (not in the world) of the quality with its loot table.</summary>
     void Awake()
@@ -177,7 +173,8 @@ public class Chest : DungeonPlaceableBehaviour
     public void ForceUnlock() { IsLocked = false; }
     public void BecomeGlitchChest() { IsGlitched = true; }
     public void BecomeRainbowChest() { IsRainbowChest = true; }
-    public void RegisterChestOnMinimap(RoomHandler r) { MinimapRoom = r; }
+    /// <summary>Shows the chest on the room's minimap (nothing is drawn in the stand-in).</summary>
+    public void RegisterChestOnMinimap(RoomHandler r) { }
 
     /// <summary>Rolls the contents: one pick from the loot table of the chest's quality raised by the tier shift
     /// (a rainbow chest gives one of each of three picks).</summary>
@@ -258,13 +255,5 @@ public class RewardPedestal : DungeonPlaceableBehaviour
         p.m_itemDisplaySprite = display.AddComponent<tk2dSprite>();
         if (contents && contents.sprite && contents.sprite.Collection) p.m_itemDisplaySprite.SetSprite(contents.sprite.Collection, contents.sprite.spriteId);
         return p;
-    }
-
-    /// <summary>The player takes the item from the pedestal.</summary>
-    public void Interact(PlayerController player)
-    {
-        if (pickedUp || !contents) return;
-        pickedUp = true;
-        LootEngine.GiveItemToPlayer(contents, player);
     }
 }

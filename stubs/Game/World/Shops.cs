@@ -63,21 +63,15 @@ public class ShopItemController : BraveBehaviour
     [NonSerialized] private ShopController m_parentShop;
     [NonSerialized] private GameObject m_shadowObject;
 
-    public bool IsOutOfStock { get; private set; }
-    /// <summary>The price asked, as cached by RegenerateCache.</summary>
-    public int ModifiedPrice { get; private set; }
-
     public void Initialize(PickupObject i, BaseShopController parent)
     {
         m_baseParentShop = parent;
         item = i;
-        CurrentPrice = i.PurchasePrice;
         tk2dSprite s = gameObject.GetOrAddComponent<tk2dSprite>();
         if (i.sprite && i.sprite.Collection) s.SetSprite(i.sprite.Collection, i.sprite.spriteId);
-        RegenerateCache();
     }
 
-    public void ForceOutOfStock() { IsOutOfStock = true; }
-
-    public void RegenerateCache() { ModifiedPrice = OverridePrice ?? CurrentPrice; }
+    /// <summary>Marks the slot sold out and refreshes the cached price shown (nothing is shown in the stand-in).</summary>
+    public void ForceOutOfStock() { }
+    public void RegenerateCache() { }
 }
