@@ -104,7 +104,7 @@ namespace CyreRex
         /// <returns>True if there are extended tuples, false if there are not.</returns>
         public bool HasExtendedTuple()
         {
-            return false;
+            return Item1 is ITuple;
         }
         /// <summary>
         /// Returns a clone of the current tuple.
@@ -231,7 +231,7 @@ namespace CyreRex
         /// <returns>True if there are extended tuples, false if there are not.</returns>
         public bool HasExtendedTuple()
         {
-            return false;
+            return Item1 is ITuple || Item2 is ITuple;
         }
         /// <summary>
         /// Returns a clone of the current tuple.
@@ -369,7 +369,7 @@ namespace CyreRex
         /// <returns>True if there are extended tuples, false if there are not.</returns>
         public bool HasExtendedTuple()
         {
-            return false;
+            return Item1 is ITuple || Item2 is ITuple || Item3 is ITuple;
         }
         /// <summary>
         /// Returns a clone of the current tuple.
@@ -520,7 +520,7 @@ namespace CyreRex
         /// <returns>True if there are extended tuples, false if there are not.</returns>
         public bool HasExtendedTuple()
         {
-            return false;
+            return Item1 is ITuple || Item2 is ITuple || Item3 is ITuple || Item4 is ITuple;
         }
         /// <summary>
         /// Returns a clone of the current tuple.
@@ -679,7 +679,7 @@ namespace CyreRex
         /// <returns>True if there are extended tuples, false if there are not.</returns>
         public bool HasExtendedTuple()
         {
-            return false;
+            return Item1 is ITuple || Item2 is ITuple || Item3 is ITuple || Item4 is ITuple || Item5 is ITuple;
         }
         /// <summary>
         /// Returns a clone of the current tuple.

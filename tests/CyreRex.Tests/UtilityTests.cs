@@ -61,6 +61,8 @@ public class UtilityTests
         CheckTuple(new Tuple<int, string, double>(1, "a", 1.5), new object[] { 1, "a", 1.5 }, new object[] { 2, "b", 2.5 });
         CheckTuple(new Tuple<int, string, double, char>(1, "a", 1.5, 'a'), new object[] { 1, "a", 1.5, 'a' }, new object[] { 2, "b", 2.5, 'b' });
         CheckTuple(new Tuple<int, string, double, char, long>(1, "a", 1.5, 'a', 1L), new object[] { 1, "a", 1.5, 'a', 1L }, new object[] { 2, "b", 2.5, 'b', 2L });
+        Assert.True(new Tuple<int, Tuple<string, int>>(1, new Tuple<string, int>("a", 2)).HasExtendedTuple());
+        Assert.False(new Tuple<int, string>(1, "a").HasExtendedTuple());
     }
 
     [Fact]

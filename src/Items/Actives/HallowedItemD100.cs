@@ -772,10 +772,10 @@ namespace CyreRex.Items.Actives
 
 
         /// <summary>
-        /// The matching entry in m_shopItems is found by comparing against the controller's current
-        /// item. Only then is the list entry swapped and the controller set up again. The method
-        /// returns null, changing nothing, if no entry matches or the controller has no parent
-        /// transform, because InitializeInternal places the sprite at the parent's position.
+        /// The matching entry in m_shopItems is the one at the controller's own index in
+        /// m_itemControllers. Only then is the list entry swapped and the controller set up again.
+        /// The method returns null, changing nothing, if no entry matches or the controller has no
+        /// parent transform, because InitializeInternal places the sprite at the parent's position.
         /// </summary>
         private ShopItemController ReplaceShopItem(BaseShopController shopController, ShopItemController oldShopItemController, GameObject itemToAdd)
         {
@@ -788,7 +788,7 @@ namespace CyreRex.Items.Actives
                 if (shopItem == null) continue;
                 PickupObject pickupObject = shopItem.GetComponent<PickupObject>();
                 if (pickupObject == null) continue;
-                if (pickupObject == oldShopItemController.item)
+                if (i == itemControllers.IndexOf(oldShopItemController))
                 {
                     Transform parent = oldShopItemController.gameObject.transform.parent;
                     if (parent == null)
