@@ -74,6 +74,7 @@ namespace CyreRex
                     {
                         return this.queue.Dequeue();
                     }
+                    return null;
                 }
                 finally
                 {
@@ -116,6 +117,7 @@ namespace CyreRex
                         queue.Clear(); // DO NOT TRY TO MERGE THESE TWO TOGETHER
                         return copied;
                     }
+                    return new T[0];
                 }
                 finally
                 {
@@ -297,6 +299,7 @@ namespace CyreRex
                         list.RemoveFirst();
                         return t;
                     }
+                    return null;
                 }
                 finally
                 {
@@ -343,6 +346,7 @@ namespace CyreRex
                         list.Clear(); // DO NOT TRY TO MERGE THESE TWO TOGETHER
                         return items.ToArray();
                     }
+                    return new T[0];
                 }
                 finally
                 {

@@ -26,8 +26,8 @@ namespace CyreRex.ExtraStats
 		private static Dictionary<PlayerStats.StatType, float> ExtraStatDefaultValues = new Dictionary<PlayerStats.StatType, float>();
 
 		/// <summary>
-		/// Pads every PlayerController already loaded and installs the creation hook once, so
-		/// controllers spawned afterward also get every registered stat.
+		/// Pads and recalculates every PlayerController already loaded and installs the creation
+		/// hook once, so controllers spawned afterward also get every registered stat.
 		/// </summary>
 		private static void AddStatToAllPlayerControllers(PlayerStats.StatType stat, float baseValue)
 		{
@@ -37,6 +37,7 @@ namespace CyreRex.ExtraStats
 			for (int i = 0; i < pcs.Length; i++)
 			{
 				AddStatToPlayerController(pcs[i], stat, baseValue);
+				if (pcs[i] != null) pcs[i].stats.RecalculateStats(pcs[i]);
 			}
 
 			// The flag keeps the hook from being added once per registered stat.

@@ -599,8 +599,31 @@ namespace CyreRex.ResourceData {
 		private static JsonSerializerSettings GetJsonSerializerSettings() {
 			JsonSerializerSettings preset = new JsonSerializerSettings();
 			preset.TypeNameHandling = TypeNameHandling.All;
+			preset.SerializationBinder = new ResourceTypesBinder();
 			preset.Formatting = Formatting.Indented;
 			return preset;
+		}
+
+		/// <summary>
+		/// A "$type" in a resource text may only name this mod's own types, primitives, strings, and
+		/// generic collections or arrays of those, so a text file can't make the deserializer create
+		/// any other type.
+		/// </summary>
+		private sealed class ResourceTypesBinder : Newtonsoft.Json.Serialization.DefaultSerializationBinder {
+			public override Type BindToType(string assemblyName, string typeName) {
+				Type type = base.BindToType(assemblyName, typeName);
+				if (!IsAllowed(type)) throw new JsonSerializationException("Type '" + type.FullName + "' is not allowed in a resource text.");
+				return type;
+			}
+
+			private static bool IsAllowed(Type type) {
+				if (type.IsArray) return IsAllowed(type.GetElementType());
+				if (type.IsGenericType) {
+					foreach (Type argument in type.GetGenericArguments()) if (!IsAllowed(argument)) return false;
+					type = type.GetGenericTypeDefinition();
+				}
+				return type.IsPrimitive || type == typeof(string) || type.Assembly == typeof(ResourceLoader).Assembly || type.Namespace == "System.Collections.Generic";
+			}
 		}
 
 		//Save and load JSON data. Usually for data that is specific to a save slot, but you can also use it for general settings.

@@ -71,7 +71,7 @@ namespace CyreRex.Streaming
             {
                 // DequeueAll empties the queue even though only one list is sent, so messages
                 // queued while unregistered are kept until a registered send.
-                RegisteredStreamIntegration.SendMessages(new LinkedList<OutgoingChatMessage>(OutgoingMessages.DequeueAll()));
+                registeredStreamIntegration.SendMessages(new LinkedList<OutgoingChatMessage>(OutgoingMessages.DequeueAll()));
             }
         }
 

@@ -92,9 +92,9 @@ namespace CyreRex.Streaming
             {
                 if (integration.GetChatService() != ChatService.None)
                 {
-                    // Removes whatever integrator is stored under that service, even a different
-                    // instance, but closes only the one passed in.
-                    if (ChatIntegrations.ContainsKey(integration.GetChatService()))
+                    // Removes and closes the integrator only if it is the one stored under that
+                    // service; a newer one that replaced it stays registered.
+                    if (ChatIntegrations.TryGetValue(integration.GetChatService(), out AStreamChatIntegrator stored) && stored == integration)
                     {
                         oldDereferencedIntegration = integration;
                         ChatIntegrations.Remove(integration.GetChatService());

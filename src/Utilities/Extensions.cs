@@ -70,7 +70,7 @@ namespace CyreRex.Utilities
                     player.activeItems.Remove(a);
                     realItems.Add(a);
                 }
-                else Console.WriteLine(string.Format("DropActiveItems(): Player isn't holding item: {0}={1}={2}", a.PickupObjectId, a.name, a.DisplayName));
+                else if (a) Console.WriteLine(string.Format("DropActiveItems(): Player isn't holding item: {0}={1}={2}", a.PickupObjectId, a.name, a.DisplayName));
             }
             for (int i = 0; i < items.Count; i++)
             {

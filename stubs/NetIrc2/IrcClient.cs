@@ -121,8 +121,8 @@ namespace NetIrc2
                 case "PING": IrcCommand("PONG", p); break;
                 case "PONG": Raise(GotPingReply, new PingReplyEventArgs()); break;
                 case "001": Raise(GotWelcomeMessage, new SimpleMessageEventArgs()); break;
-                case "JOIN": Raise(GotJoinChannel, new JoinLeaveEventArgs()); break;
-                case "PART": Raise(GotLeaveChannel, new JoinLeaveEventArgs()); break;
+                case "JOIN": Raise(GotJoinChannel, new JoinLeaveEventArgs(source)); break;
+                case "PART": Raise(GotLeaveChannel, new JoinLeaveEventArgs(source)); break;
                 case "QUIT": Raise(GotUserQuit, new QuitEventArgs()); break;
                 case "NICK": Raise(GotNameChange, new NameChangeEventArgs()); break;
                 case "KICK": Raise(GotUserKicked, new KickEventArgs()); break;

@@ -31,19 +31,19 @@ namespace CyreRex.Tests
 
         /// <summary>
         /// Starts a chat server, points the mod at it and connects; returns once the account has joined the channel
-        /// (the connected notification shown).
+        /// (the connected notification shown), or once what is printed satisfies joined.
         /// </summary>
-        public static IrcChatServer Connect(string user = "streamer", string channel = "#chan")
+        public static IrcChatServer Connect(string user = "streamer", string channel = "#chan", Func<string, bool> joined = null)
         {
             Loader.Start();
-            GameUIRoot.Instance.notificationController.ForceHide();
+            GameUIRoot.Instance.notificationController?.ForceHide();
             IrcChatServer server = new IrcChatServer();
             server.Start();
             Environment.SetEnvironmentVariable("CYREREX_TWITCH_HOST", "localhost");
             Environment.SetEnvironmentVariable("CYREREX_TWITCH_PORT_SSL", server.Port.ToString());
             string said = Loader.Run($"cyrerex twitch-connect {user} oauth:token {channel}");
             if (said.Contains("Error: Could not connect")) throw new InvalidOperationException(said);
-            ConnectLog = said + FramesUntil(o => o.Contains($"Connected to '{channel}'."));
+            ConnectLog = said + FramesUntil(joined ?? (o => o.Contains($"Connected to '{channel}'.")));
             return server;
         }
 
@@ -113,6 +113,30 @@ namespace CyreRex.Tests
                 Assert.Contains("Notification: Powered by Twitch! Disconnected from '#chan'.", Chat.FramesUntil(o => o.Contains("Disconnected from '#chan'."), server.Stop));
             }
             finally { Chat.Disconnect(server); }
+        }
+
+        [Fact]
+        public void J31_WhileTheUiIsMissingTheConnectedMessageIsSentOnce()
+        {
+            Loader.Start();
+            GameUIRoot ui = GameUIRoot.Instance;
+            UINotificationController shown = ui.notificationController;
+            ui.notificationController = null;
+            IrcChatServer server = null;
+            try
+            {
+                server = Chat.Connect(joined: o => Regex.Matches(o, "UINotificationController is null").Count >= 3);
+                ui.notificationController = shown;
+                Chat.FramesUntil(o => o.Contains("Connected to '#chan'."));
+                StreamIntegration.GetInstance().SendMessage(new OutgoingChatMessage(ChatService.Twitch, null, "then this", Priority.HighestPriority, false));
+                Assert.NotNull(server.WaitForLine(l => l == "PRIVMSG #chan :then this"));
+                Assert.Single(server.ReceivedLines, l => l.StartsWith("PRIVMSG #chan :Gungeon has connected"));
+            }
+            finally
+            {
+                ui.notificationController = shown;
+                Chat.Disconnect(server);
+            }
         }
 
         [Fact]

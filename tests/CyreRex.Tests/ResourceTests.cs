@@ -90,6 +90,10 @@ namespace CyreRex.Tests
                 Assert.Equal("t:Sub\\blue", sprite.GetCurrentSpriteDef().name);
                 Assert.False(loader.SetSpriteRegex(sprite, "^t:nothing"));
                 Assert.False(loader.SetSpriteRegex(sprite, "("));
+
+                // A text may name only the mod's types, primitives, strings and generic collections of them.
+                File.WriteAllText(Path.Combine(dir, "other.json"), "{\"$type\": \"System.Text.StringBuilder, System.Private.CoreLib\"}");
+                Loader.Capture(() => Assert.Throws<JsonSerializationException>(() => new ResourceLoader().LoadAllAutoloadResourcesFromPath(dir, "t")));
             }
             finally { Directory.Delete(dir, true); }
         }

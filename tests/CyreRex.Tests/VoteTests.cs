@@ -12,6 +12,14 @@ using R = CyreRex.Streaming.VotePool.ResultReason;
 
 namespace CyreRex.Tests
 {
+    /// <summary>A chat handler that handles nothing.</summary>
+    sealed class IdleHandler : AStreamChatHandler
+    {
+        protected override void Registered() { }
+        protected override void Deregistering() { }
+        protected override void HandleGungeonCommandsInternal(LinkedList<IncomingChatMessage> incomingMessages) { }
+    }
+
     public class VoteTests
     {
         static VoteChatHandler Handler { get { return StreamIntegration.GetInstance().GetAllChatHandlers().OfType<VoteChatHandler>().Single(); } }
@@ -184,6 +192,11 @@ namespace CyreRex.Tests
                 return c;
             };
             List<DebrisObject> debrisBefore = StaticReferenceManager.AllDebris.ToList();
+            // Another chat handler comes before the voting one.
+            StreamIntegration hub = StreamIntegration.GetInstance();
+            VoteChatHandler votes = Handler;
+            IdleHandler idle = new IdleHandler();
+            hub.DeregisterChatHandler(votes); hub.RegisterChatHandler(idle); hub.RegisterChatHandler(votes);
             IrcChatServer server = Chat.Connect();
             try
             {
@@ -215,6 +228,7 @@ namespace CyreRex.Tests
             finally
             {
                 Loader.Run("cyrerex vote-on-chest-and-boss-drops off");
+                hub.DeregisterChatHandler(idle);
                 Chat.Disconnect(server);
                 foreach (DebrisObject d in StaticReferenceManager.AllDebris.Except(debrisBefore).ToArray()) Object.DestroyImmediate(d.gameObject);
             }

@@ -657,15 +657,15 @@ namespace CyreRex.Items.Actives
                         PickupObject newPickupObject = result.GetComponent<PickupObject>();
                         Console.WriteLine($"Attempting to change pedestal contents: {item.PickupObjectId}={item.name} to {newPickupObject.PickupObjectId}={newPickupObject.name}");
                         
-                        // The old outline is removed before the sprite is swapped, so outlines do
-                        // not stack when a new one is added below.
-                        if(SpriteOutlineManager.HasOutline(pedestal.sprite))
+                        // The display sprite's old outline is removed before the sprite is swapped,
+                        // so outlines do not stack when a new one is added below.
+                        var sprite = ReflectionHelpers.ReflectGetField<tk2dBaseSprite>(typeof(RewardPedestal), "m_itemDisplaySprite", pedestal);
+                        if(SpriteOutlineManager.HasOutline(sprite))
                         {
-                            SpriteOutlineManager.RemoveOutlineFromSprite(pedestal.sprite, false);
+                            SpriteOutlineManager.RemoveOutlineFromSprite(sprite, false);
                         }
 
                         pedestal.contents = newPickupObject;
-                        var sprite = ReflectionHelpers.ReflectGetField<tk2dBaseSprite>(typeof(RewardPedestal), "m_itemDisplaySprite", pedestal);
                         // show the new pickup object instead
                         sprite.SetSprite(newPickupObject.sprite.Collection, newPickupObject.sprite.spriteId);
                         SpriteOutlineManager.AddOutlineToSprite(sprite, Color.black, 0.1f, 0.05f, SpriteOutlineManager.OutlineType.NORMAL);
@@ -761,9 +761,8 @@ namespace CyreRex.Items.Actives
                         success = true;
                         if (success && new_sic != null)
                         {
-                            // The poof is played at the die's own sprite position, not at the shop
-                            // slot.
-                            LootEngine.DoDefaultItemPoof(this.sprite.WorldCenter, false);
+                            // The poof is played at the changed shop slot.
+                            LootEngine.DoDefaultItemPoof(new_sic.sprite.WorldCenter, false);
                         }
                     }
                 }

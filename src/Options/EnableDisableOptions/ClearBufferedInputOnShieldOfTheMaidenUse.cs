@@ -99,7 +99,7 @@ namespace CyreRex.Options.EnableDisableOptions
 
         /// <summary>
         /// This runs after the original; once the shield is no longer active, shoot press and hold
-        /// actions are queued.
+        /// actions are queued if shoot is still pressed.
         /// </summary>
         private void HookCall_ActiveShieldItem_DoActiveEffect(Action<ActiveShieldItem, PlayerController> orig, ActiveShieldItem self, PlayerController user)
         {
@@ -108,8 +108,8 @@ namespace CyreRex.Options.EnableDisableOptions
             {
                 Console.WriteLine(String.Format("{0}: Attempting to check+activate shoot input buffer for player.", typeof(ClearBufferedInputOnShieldOfTheMaidenUse)));
                 BraveInput instanceForPlayer = BraveInput.GetInstanceForPlayer(user.PlayerIDX);
-                // These are queued whether or not the button is held; the helper's return value
-                // only reports whether the add succeeded.
+                // These are queued only while the button is pressed (evenIfNotPressed is false);
+                // the helper's return value reports whether the add succeeded.
                 if (InputHelpers.AddControlToBraveInputPressActions(instanceForPlayer, GungeonActions.GungeonActionType.Shoot, false, false))
                 {
                     Console.WriteLine(String.Format("{0}: Added press action '{1}' to buffer.", typeof(ClearBufferedInputOnShieldOfTheMaidenUse), GungeonActions.GungeonActionType.Shoot));

@@ -95,8 +95,7 @@ namespace CyreRex.Options.EnableDisableOptions
             int num = 1;
             float overrideMimicChance = chest.overrideMimicChance;
             // The prefab's mimic chance is set to 0 so console-spawned chests are never mimics,
-            // and restored at the end. The early return on a bad count leaves it at 0 on the
-            // shared prefab.
+            // and restored at the end, or before the early return on a bad count.
             chest.overrideMimicChance = 0f;
             if (args.Length > 1)
             {
@@ -106,6 +105,7 @@ namespace CyreRex.Options.EnableDisableOptions
                 if (!flag)
                 {
                     ETGModConsole.Log("Second argument must be an integer (number)", false);
+                    chest.overrideMimicChance = overrideMimicChance;
                     return;
                 }
             }

@@ -256,6 +256,12 @@ namespace CyreRex.Streaming.Services
 
         private volatile bool HaveConnectedToChannel = false;
 
+        /// <summary>
+        /// Set once the connect announcement is queued for chat, so Update queues it only once per
+        /// join while it waits for the UI to show the notice.
+        /// </summary>
+        private bool HaveQueuedConnectedMessage = false;
+
         private volatile bool HasDisconnectedFromChannel = false;
 
         private SendMessageThreadContext SendContext;
@@ -378,9 +384,10 @@ namespace CyreRex.Streaming.Services
                     return (object sender, T args) =>
                     {
                         Console.WriteLine($"TwitchIntegration: Event that we are not capturing: {eventType}");
-                        // The join of any user sets this flag, not just our own, so Update may
-                        // post the connected message more than once.
-                        HaveConnectedToChannel = true;
+                        // Only this account's own join sets the flag; other users joining the
+                        // channel don't post the connected message again.
+                        if (((NetIrc2.Events.JoinLeaveEventArgs)(object)args).Identity?.Username == (NetIrc2.IrcString)UserName)
+                            HaveConnectedToChannel = true;
                     };
 
                 case TwitchIrcEventType.GotMessage:
@@ -441,21 +448,25 @@ namespace CyreRex.Streaming.Services
 
         public override void Update()
         {
-            // Runs on the game thread. The connect announcement is queued on every Update until
-            // the UI can show the notice, because the flag is only cleared after a notification is
-            // shown.
+            // Runs on the game thread. The notice is retried on every Update until the UI can
+            // show it, because the flag is only cleared after a notification is shown; the chat
+            // announcement is queued only once meanwhile.
             if (HaveConnectedToChannel)
             {
                 // The chat message is HighestPriority and cannot be dropped, so it waits for
                 // rate-limit room instead of being lost.
                 Console.WriteLine($"TwitchIntegration: HaveConnectedToChannel is true. Sending/Displaying notifications.");
-                MessagesToSend.EnqueueOne(new OutgoingChatMessage(
-                    ChatService.Twitch,
-                    null,
-                    "Gungeon has connected to Twitch chat! Use '!gungeon' to send commands directly to the game!",
-                    OutgoingChatMessage.MessagePriority.HighestPriority,
-                    false
-                    ));
+                if (!HaveQueuedConnectedMessage)
+                {
+                    MessagesToSend.EnqueueOne(new OutgoingChatMessage(
+                        ChatService.Twitch,
+                        null,
+                        "Gungeon has connected to Twitch chat! Use '!gungeon' to send commands directly to the game!",
+                        OutgoingChatMessage.MessagePriority.HighestPriority,
+                        false
+                        ));
+                    HaveQueuedConnectedMessage = true;
+                }
 
                 if (GameUIRoot.Instance == null)
                 {
@@ -476,6 +487,7 @@ namespace CyreRex.Streaming.Services
                         );
 
                     HaveConnectedToChannel = false;
+                    HaveQueuedConnectedMessage = false;
                 }
             }
 

@@ -28,6 +28,11 @@ namespace CyreRex.Streaming.VotePool
         /// matching the per-option list sizes.
         /// </summary>
         private int TotalVotes = 0;
+        /// <summary>
+        /// One generator for every draw: new ones made within the same clock tick can share a
+        /// time-based seed and give correlated picks.
+        /// </summary>
+        private static readonly Random WinnerRandom = new Random();
 
         private List<WinningVoteResult> WinningOptionVotes = new List<WinningVoteResult>();
 
@@ -288,6 +293,8 @@ namespace CyreRex.Streaming.VotePool
                         processing.Result.AddedVoteOptions.Add(addVote);
                     }
                 }
+                // A vote left with no options leaves VotesByUser, as after a win.
+                if (previousVote.VoteOptions.Count == 0) { VotesByUser.Remove(previousVote.UserName); }
             }
             else
             {
@@ -392,8 +399,8 @@ namespace CyreRex.Streaming.VotePool
                         else if (mostVoted[0].Item2.Count == option.Value.Count) { Console.WriteLine($"Option {option.Key} added to consideration with {option.Value.Count} votes."); mostVoted.Add(new Tuple<string, List<Vote>>(option.Key, option.Value)); }
                     }
                     if (mostVoted.Count == 0) { Console.WriteLine("VotePool: This could should never be reached! No winner in HighestVoteWins! Please let the mod maintainer know about this and attach this log file!"); return null; } // Something must have gone wrong if this becomes true
-                    int highestRandomOption = new Random().Next(mostVoted.Count);
-                    int highestRandomNumberRandomVote = new Random().Next(mostVoted[highestRandomOption].Item2.Count); // Vote doesn't have a value so there's no need to check what's in that list
+                    int highestRandomOption = WinnerRandom.Next(mostVoted.Count);
+                    int highestRandomNumberRandomVote = WinnerRandom.Next(mostVoted[highestRandomOption].Item2.Count); // Vote doesn't have a value so there's no need to check what's in that list
                     string highestWinOption = mostVoted[highestRandomOption].Item1;
                     int totalVotesForOption = mostVoted[highestRandomOption].Item2.Count;
                     Vote winningVote = mostVoted[highestRandomOption].Item2[highestRandomNumberRandomVote];
@@ -404,7 +411,7 @@ namespace CyreRex.Streaming.VotePool
                 {
                     // Picks a vote index from 0 to TotalVotes-1 across all options concatenated in
                     // dictionary order. This gives each user-option pair an equal chance.
-                    int randomVote = new Random().Next(TotalVotes);
+                    int randomVote = WinnerRandom.Next(TotalVotes);
                     Console.WriteLine($"Selecting random winning vote: {TotalVotes} total votes, random vote selected: {randomVote}.");
                     int n = 0;
                     foreach (KeyValuePair<string, List<Vote>> option in VotesByOption)

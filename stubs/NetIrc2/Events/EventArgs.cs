@@ -1,4 +1,4 @@
-// Stand-in for NetIrc2.Events: the arguments of IrcClient's events (only a chat message's sender and text are read).
+// Stand-in for NetIrc2.Events: the arguments of IrcClient's events (only a chat message's sender and text, and who joined, are read).
 using System;
 
 namespace NetIrc2.Events
@@ -17,7 +17,10 @@ namespace NetIrc2.Events
 
     public class IrcErrorEventArgs : EventArgs { }
 
-    public class JoinLeaveEventArgs : EventArgs { }
+    public class JoinLeaveEventArgs(IrcIdentity identity) : EventArgs
+    {
+        public IrcIdentity Identity { get; } = identity;
+    }
 
     public class KickEventArgs : EventArgs { }
 

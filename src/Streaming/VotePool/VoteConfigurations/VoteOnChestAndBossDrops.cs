@@ -218,29 +218,28 @@ namespace CyreRex.Streaming.VotePool.VoteConfigurations
 
         private static void CloseAndRemoveVotePool()
         {
-            // Only the first chat handler is checked, because the break runs whether or not it
-            // matched. If that handler is not a VoteChatHandler, nothing is closed.
+            // The pool is closed on the first voting chat handler found, the one that
+            // CreateAddVotePool started it on.
             foreach (AStreamChatHandler chatHandler in StreamIntegration.GetInstance().GetAllChatHandlers())
             {
                 if (chatHandler is VoteChatHandler votingChatHandler)
                 {
                     votingChatHandler.CloseAndRemoveVotePool("drop");
+                    break;
                 }
-                break;
             }
         }
 
         private static List<WinningVoteResult> GetNewWinningVotes(int winnersToGet = 1)
         {
-            // Also looks only at the first handler. If that one is not a VoteChatHandler, an empty
-            // list comes back.
+            // Asks the first voting chat handler found, the one that CreateAddVotePool started the
+            // pool on. With no voting handler, an empty list comes back.
             foreach (AStreamChatHandler chatHandler in StreamIntegration.GetInstance().GetAllChatHandlers())
             {
                 if (chatHandler is VoteChatHandler votingChatHandler)
                 {
                     return votingChatHandler.GetNewWinningVotes("drop", winnersToGet);
                 }
-                break;
             }
 
             return new List<WinningVoteResult>();
