@@ -82,7 +82,7 @@ namespace CyreRex.Tests
     public class ChatTests
     {
         [Fact]
-        public void J31_ConnectChatRateWindowAndDisconnect()
+        public void ConnectChatRateWindowAndDisconnect()
         {
             IrcChatServer server = Chat.Connect();
             try
@@ -116,7 +116,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J31_WhileTheUiIsMissingTheConnectedMessageIsSentOnce()
+        public void WhileTheUiIsMissingTheConnectedMessageIsSentOnce()
         {
             Loader.Start();
             GameUIRoot ui = GameUIRoot.Instance;
@@ -148,7 +148,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J14_LongLineArrivesWholeAndMalformedLineIsReported()
+        public void LongLineArrivesWholeAndMalformedLineIsReported()
         {
             IrcChatServer server = Chat.Connect();
             try
@@ -161,7 +161,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J14_WithModificationsOffALongLineClosesTheClient()
+        public void WithModificationsOffALongLineClosesTheClient()
         {
             Loader.Run("cyrerex netirc2-modifications off");
             IrcChatServer server = null;

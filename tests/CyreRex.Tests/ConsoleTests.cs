@@ -7,7 +7,7 @@ namespace CyreRex.Tests
         static int BlessedRestartCost() { return AmmonomiconDeathPageController.GetNumMetasToQuickRestart().NumMetas; }
 
         [Fact]
-        public void J2_OnOffOptionSwitchedFromTheConsole()
+        public void OnOffOptionSwitchedFromTheConsole()
         {
             Loader.Start();
             PlayerController player = GameManager.Instance.PrimaryPlayer;
@@ -39,7 +39,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J3_TuningValuesSetValidatedAndReported()
+        public void TuningValuesSetValidatedAndReported()
         {
             Loader.Start();
             ModOptions options = CyreRexMain.Instance.ConsoleOptions.Options;

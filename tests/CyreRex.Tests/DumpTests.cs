@@ -1,4 +1,4 @@
-// J35: the debug dumps, called on a started mod as other code and other mods call them.
+// The debug dumps, called on a started mod as other code and other mods call them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,7 +27,7 @@ public class DumpTests
     }
 
     [Fact]
-    public void J35_DumpsListTheObjectsAndReportTheirSummaryToTheConsole()
+    public void DumpsListTheObjectsAndReportTheirSummaryToTheConsole()
     {
         Loader.Start();
         var marker = new GameObject("dump_marker");

@@ -1,4 +1,4 @@
-// J4, J5, J8, J9, J10, J15: cursed and hallowed enemies spawned in the game, the hallow stat, and the fixes and
+// Cursed and hallowed enemies spawned in the game, the hallow stat, and the fixes and
 // changes that act on hallowed enemies, each with its option on against off.
 using System;
 using System.Collections.Generic;
@@ -53,7 +53,7 @@ public class EnemyTests : IDisposable
     }
 
     [Fact]
-    public void J4_EnemySpawnedWithEnoughCurseAndHallowIsCursedAndHallowedAndForceOffGivesNeither()
+    public void EnemySpawnedWithEnoughCurseAndHallowIsCursedAndHallowedAndForceOffGivesNeither()
     {
         Loader.Run("cyrerex hallowed-enemy-movement-speed-scale 3.5");
         Give("cursed_bullets", 10);
@@ -83,7 +83,7 @@ public class EnemyTests : IDisposable
     }
 
     [Fact]
-    public void J4_BossTakesBossMultipliersUnmakeHallowedRestoresAndTheComponentSwitches()
+    public void BossTakesBossMultipliersUnmakeHallowedRestoresAndTheComponentSwitches()
     {
         Loader.Run("cyrerex all-hallowed ForceOn");
         AIActor g = Spawn("gatling_gull");
@@ -123,7 +123,7 @@ public class EnemyTests : IDisposable
     }
 
     [Fact]
-    public void J5_ListedItemsCarryTheHallowStatAndAPlayerHoldingOneHasIt()
+    public void ListedItemsCarryTheHallowStatAndAPlayerHoldingOneHasIt()
     {
         Loader.Start();
         var listed = CyreRexMain.Instance.ResourceLoader.GetTextObject<List<CyreRex.Tuple<string, float>>>("hallowed:HallowedItems");
@@ -176,7 +176,7 @@ public class EnemyTests : IDisposable
     }
 
     [Fact]
-    public void J8_HallowedSkusketSpinningBulletsKeepTheirOrbitAndFireAtTheHallowedSpeedOnlyWithTheFix()
+    public void HallowedSkusketSpinningBulletsKeepTheirOrbitAndFireAtTheHallowedSpeedOnlyWithTheFix()
     {
         var on = SpinAttack("skusket", "fix-skusket-spin-attack-at-high-speed", "on");
         var off = SpinAttack("skusket", "fix-skusket-spin-attack-at-high-speed", "off");
@@ -186,7 +186,7 @@ public class EnemyTests : IDisposable
     }
 
     [Fact]
-    public void J9_HallowedGunjurerSpinningBulletsKeepTheirOrbitAndFireAtTheHallowedSpeedOnlyWithTheFix()
+    public void HallowedGunjurerSpinningBulletsKeepTheirOrbitAndFireAtTheHallowedSpeedOnlyWithTheFix()
     {
         var on = SpinAttack("gunjurer", "fix-gunjurer-spin-attack-at-high-speed", "on");
         var off = SpinAttack("gunjurer", "fix-gunjurer-spin-attack-at-high-speed", "off");
@@ -213,7 +213,7 @@ public class EnemyTests : IDisposable
     }
 
     [Fact]
-    public void J10_HallowedDetBeamLeavesChargingFasterByTheSpeedMultipleOnlyWithTheFix()
+    public void HallowedDetBeamLeavesChargingFasterByTheSpeedMultipleOnlyWithTheFix()
     {
         int on = ChargeFrames("det", "on"), off = ChargeFrames("det", "off");
         Assert.InRange(off, 59, 61);
@@ -222,7 +222,7 @@ public class EnemyTests : IDisposable
     }
 
     [Fact]
-    public void J15_TransmogrifiedCursedHallowedEnemyKeepsItsStatusOnlyWithTheChange()
+    public void TransmogrifiedCursedHallowedEnemyKeepsItsStatusOnlyWithTheChange()
     {
         foreach (string value in new[] { "on", "off" })
         {

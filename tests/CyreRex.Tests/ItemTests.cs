@@ -46,7 +46,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J6_D100RerollsHeldGroundPedestalAndShopItemsIntoNewItemsOfTheirKind()
+        public void D100RerollsHeldGroundPedestalAndShopItemsIntoNewItemsOfTheirKind()
         {
             Loader.Start();
             PlayerController player = GameManager.Instance.PrimaryPlayer;
@@ -102,7 +102,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J7_ShoopDaWhoopIsRegisteredAndFiresTheLaserAlongTheGunAngle()
+        public void ShoopDaWhoopIsRegisteredAndFiresTheLaserAlongTheGunAngle()
         {
             Loader.Start();
             PickupObject prefab = Item("shoop_da_whoop");
@@ -132,7 +132,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J24_EnableNewItemsTakesTheManagedItemsOutOfTheLootAndPutsThemBack()
+        public void EnableNewItemsTakesTheManagedItemsOutOfTheLootAndPutsThemBack()
         {
             Loader.Start();
             GameObject d100 = Item("d100").gameObject;

@@ -1,4 +1,4 @@
-// J11, J12, J19, J20, J25-J29: the player, item and notification options, each switched from the console and
+// The player, item and notification options, each switched from the console and
 // shown on against off through the game methods they change.
 using System;
 using System.Collections.Generic;
@@ -37,7 +37,7 @@ public class PlayerOptionTests
     }
 
     [Fact]
-    public void J11_AllQueuedNotificationsAreShownWhenPruningIsOff()
+    public void AllQueuedNotificationsAreShownWhenPruningIsOff()
     {
         try
         {
@@ -50,7 +50,7 @@ public class PlayerOptionTests
     }
 
     [Fact]
-    public void J12_QueuedNotificationsSurviveForceHide()
+    public void QueuedNotificationsSurviveForceHide()
     {
         try
         {
@@ -63,7 +63,7 @@ public class PlayerOptionTests
     }
 
     [Fact]
-    public void J19_DestroyingAnActiveWatchRestoresTheTimeScale()
+    public void DestroyingAnActiveWatchRestoresTheTimeScale()
     {
         PlayerController player = Player();
         try
@@ -98,7 +98,7 @@ public class PlayerOptionTests
     }
 
     [Fact]
-    public void J20_BubbleBlasterKeepsMoreBulletsAndTakesANewMaximum()
+    public void BubbleBlasterKeepsMoreBulletsAndTakesANewMaximum()
     {
         Player();
         MaxNumberAliveModifier limit = ((Gun)Gungeon.Game.Items.Get("bubble_blaster")).GetComponent<MaxNumberAliveModifier>();
@@ -125,7 +125,7 @@ public class PlayerOptionTests
     }
 
     [Fact]
-    public void J25_ChanceBulletsSpawnsTheRandomProjectileBesidesTheFiredOne()
+    public void ChanceBulletsSpawnsTheRandomProjectileBesidesTheFiredOne()
     {
         PlayerController player = Player();
         Gun gun = player.CurrentGun;
@@ -174,7 +174,7 @@ public class PlayerOptionTests
     }
 
     [Fact]
-    public void J26_RaisingTheShieldEmptiesTheShootBufferAndLoweringRequeuesIt()
+    public void RaisingTheShieldEmptiesTheShootBufferAndLoweringRequeuesIt()
     {
         PlayerController player = Player();
         BraveInput input = BraveInput.GetInstanceForPlayer(player.PlayerIDX);
@@ -212,7 +212,7 @@ public class PlayerOptionTests
     }
 
     [Fact]
-    public void J27_GunChangeWithShootHeldLeavesOneBufferedPress()
+    public void GunChangeWithShootHeldLeavesOneBufferedPress()
     {
         PlayerController player = Player();
         BraveInput input = BraveInput.GetInstanceForPlayer(player.PlayerIDX);
@@ -242,7 +242,7 @@ public class PlayerOptionTests
     }
 
     [Fact]
-    public void J28_AttackPressesDuringATurboGunReloadCount()
+    public void AttackPressesDuringATurboGunReloadCount()
     {
         PlayerController player = Player();
         Gun gun = Give<Gun>(577);
@@ -280,7 +280,7 @@ public class PlayerOptionTests
     }
 
     [Fact]
-    public void J29_BabyGoodMimicBulletsAreLeftAloneByChallengeModifiers()
+    public void BabyGoodMimicBulletsAreLeftAloneByChallengeModifiers()
     {
         PlayerController player = Player();
         AIActor prefab = EnemyDatabase.GetOrLoadByGuid("e456b66ed3664a4cb590eab3a8ff3814");

@@ -48,7 +48,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J34_StartBindsTheEmbeddedIconsToTheNewItemsAndTheAmmonomicon()
+        public void StartBindsTheEmbeddedIconsToTheNewItemsAndTheAmmonomicon()
         {
             Loader.Start();
             Assert.DoesNotContain("not found", Loader.StartLog);
@@ -63,7 +63,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J34_GameFolderTextsSpritesAtlasAndSoundbankAreLoaded()
+        public void GameFolderTextsSpritesAtlasAndSoundbankAreLoaded()
         {
             Loader.Start();
             string dir = MakeGameFolder();
@@ -99,7 +99,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J34_ExportedAtlasesLoadBackAndSavedObjectsLoadBack()
+        public void ExportedAtlasesLoadBackAndSavedObjectsLoadBack()
         {
             Loader.Start();
             string dir = MakeGameFolder();

@@ -35,10 +35,10 @@ namespace CyreRex.Tests
 
         static int LootTables(IEnumerable<Chest> chests) { return chests.Select(c => c.lootTable.lootTable).Distinct().Count(); }
 
-        // ---- J13 ----
+        // ---- Console chests ----
 
         [Fact]
-        public void J13_ConsoleChestsRollTheirLootTables()
+        public void ConsoleChestsRollTheirLootTables()
         {
             Loader.Start();
             try
@@ -59,7 +59,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J13_ConsoleChestErrors()
+        public void ConsoleChestErrors()
         {
             Loader.Start();
             try
@@ -76,7 +76,7 @@ namespace CyreRex.Tests
             finally { NewFloor(); }
         }
 
-        // ---- Chest Teleporter (J16, J17, J18) ----
+        // ---- Chest Teleporter ----
 
         static List<CachedChestData> Cache(ChestTeleporterItem item)
         {
@@ -104,7 +104,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J16_TeleportedChestRollsItsContentsAndKeepsItsFlags()
+        public void TeleportedChestRollsItsContentsAndKeepsItsFlags()
         {
             Loader.Start();
             Action<Chest> mark = c => { c.IsLocked = true; c.BecomeGlitchChest(); c.BecomeRainbowChest(); };
@@ -130,7 +130,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J17_TeleportedChestsSpreadThroughOrdinaryRooms()
+        public void TeleportedChestsSpreadThroughOrdinaryRooms()
         {
             Loader.Start();
             ChestTeleporterItem item = null;
@@ -178,7 +178,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J18_ChestsSurviveDropAndPickUp()
+        public void ChestsSurviveDropAndPickUp()
         {
             Loader.Start();
             ChestTeleporterItem item = null;
@@ -202,7 +202,7 @@ namespace CyreRex.Tests
             finally { Discard(item); }
         }
 
-        // ---- Boss rewards (J21, J22) ----
+        // ---- Boss rewards ----
 
         /// <summary>A seed whose first random value lies in (lo, hi): the boss reward's roll.</summary>
         static int Roll(float lo, float hi)
@@ -233,7 +233,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J21_GlitchFloorBossRewardCanBeAnItem()
+        public void GlitchFloorBossRewardCanBeAnItem()
         {
             Loader.Start();
             Func<PickupObject> bossReward = () =>
@@ -252,7 +252,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J22_BlessedBossRewardUsesTheBaseChance()
+        public void BlessedBossRewardUsesTheBaseChance()
         {
             Loader.Start();
             int roll40 = Roll(0.3f, 0.5f);
@@ -274,7 +274,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J22_BossRewardRules()
+        public void BossRewardRules()
         {
             Loader.Start();
             int roll10 = Roll(0f, 0.2f), roll25 = Roll(0.2f, 0.3f), roll40 = Roll(0.3f, 0.5f);
@@ -311,7 +311,7 @@ namespace CyreRex.Tests
             }
         }
 
-        // ---- J23 ----
+        // ---- Blessed mode cost ----
 
         static float SorceressCost()
         {
@@ -324,7 +324,7 @@ namespace CyreRex.Tests
         static int RestartCost() { return AmmonomiconDeathPageController.GetNumMetasToQuickRestart().NumMetas; }
 
         [Fact]
-        public void J23_BlessedModeCostsOneAfterReturnedLight()
+        public void BlessedModeCostsOneAfterReturnedLight()
         {
             Loader.Start();
             GameStatsManager stats = GameStatsManager.Instance;
@@ -364,10 +364,10 @@ namespace CyreRex.Tests
             }
         }
 
-        // ---- J30 ----
+        // ---- Boss Rush ----
 
         [Fact]
-        public void J30_BossRushRunsAsSuperBossRush()
+        public void BossRushRunsAsSuperBossRush()
         {
             Loader.Start();
             try

@@ -5,7 +5,7 @@ namespace CyreRex.Tests
     public class StartTests
     {
         [Fact]
-        public void J1_StartRegistersTheItemsAndExcludesGshbd()
+        public void StartRegistersTheItemsAndExcludesGshbd()
         {
             Loader.Start();
             Assert.Contains("CyreRex.Init()", Loader.StartLog);

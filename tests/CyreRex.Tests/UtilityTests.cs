@@ -1,4 +1,4 @@
-// J36: the mod's library utilities, called as the mod's other code and other mods call them.
+// The mod's library utilities, called as the mod's other code and other mods call them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +17,7 @@ public class UtilityTests
     [Flags] public enum Bits { None = 0, A = 1, B = 2, C = 4, D = 8 }
 
     [Fact]
-    public void J36_UtilitiesAnswerAsTheirCallersUseThem()
+    public void UtilitiesAnswerAsTheirCallersUseThem()
     {
         Assert.True(EnumHelpers.TryToEnum("Enable", out AEnableDisableOption.EnableDisableOption on, true));
         Assert.Equal(AEnableDisableOption.EnableDisableOption.On, on);

@@ -43,7 +43,7 @@ namespace CyreRex.Tests
         static string Winners(VotePool pool, int count) { return string.Join(" ", pool.GetNewWinningVotes(count).Select(w => w.WinningOption + "/" + w.UserName)); }
 
         [Fact]
-        public void J32_ViewersCommandsGetTheirRepliesInChat()
+        public void ViewersCommandsGetTheirRepliesInChat()
         {
             Loader.Start();
             Handler.StartVotePool("pick", new List<string> { "a", "b" }, "Pick.", 2, 0, T.RandomVoteWins | T.AllowVotersToChangeVotes | T.IncomingVotesAppendOldVotes | T.EnableVoteCommandShortcut);
@@ -180,7 +180,7 @@ namespace CyreRex.Tests
         }
 
         [Fact]
-        public void J33_ViewersVoteTheNextChestAndBossReward()
+        public void ViewersVoteTheNextChestAndBossReward()
         {
             Loader.Start();
             RewardManager rm = GameManager.Instance.RewardManager;
