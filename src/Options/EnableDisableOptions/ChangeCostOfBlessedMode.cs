@@ -162,7 +162,7 @@ Possible values: on (default), off";
                                     Console.WriteLine($"SetFloatValue.floatValue: {setFloatValue.floatValue.Value} {setFloatValue.floatValue.UsesVariable} '{setFloatValue.floatValue.Name}'");
                                     Console.WriteLine($"SetFloatValue.floatVariable: {setFloatValue.floatVariable.Value} {setFloatValue.floatVariable.UsesVariable} '{setFloatValue.floatVariable.Name}'");
                                     Console.WriteLine($"Setting to: {this.Cost}");
-                                    setFloatValue.floatValue.Value = (float)this.Cost;
+                                    setFloatValue.floatValue.Value = this.Cost;
                                 }
                             }
                         }
