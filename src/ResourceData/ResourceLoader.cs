@@ -596,10 +596,10 @@ namespace CyreRex.ResourceData {
 			StreamReader reader = new StreamReader(stream);
 			return JsonConvert.DeserializeObject(reader.ReadToEnd(), GetJsonSerializerSettings());
 		}
-		private static JsonSerializerSettings GetJsonSerializerSettings() {
+		private static JsonSerializerSettings GetJsonSerializerSettings(Assembly callerAssembly = null) {
 			JsonSerializerSettings preset = new JsonSerializerSettings();
 			preset.TypeNameHandling = TypeNameHandling.All;
-			preset.SerializationBinder = new ResourceTypesBinder();
+			preset.SerializationBinder = new ResourceTypesBinder(callerAssembly);
 			preset.Formatting = Formatting.Indented;
 			return preset;
 		}
@@ -607,22 +607,25 @@ namespace CyreRex.ResourceData {
 		/// <summary>
 		/// A "$type" in a resource text may only name this mod's own types, primitives, strings, and
 		/// generic collections or arrays of those, so a text file can't make the deserializer create
-		/// any other type.
+		/// any other type. LoadFromFile also allows the types of T's assembly, unless that is the core library.
 		/// </summary>
 		private sealed class ResourceTypesBinder : Newtonsoft.Json.Serialization.DefaultSerializationBinder {
+			private readonly Assembly CallerAssembly;
+			public ResourceTypesBinder(Assembly callerAssembly) { CallerAssembly = callerAssembly; }
+
 			public override Type BindToType(string assemblyName, string typeName) {
 				Type type = base.BindToType(assemblyName, typeName);
 				if (!IsAllowed(type)) throw new JsonSerializationException("Type '" + type.FullName + "' is not allowed in a resource text.");
 				return type;
 			}
 
-			private static bool IsAllowed(Type type) {
+			private bool IsAllowed(Type type) {
 				if (type.IsArray) return IsAllowed(type.GetElementType());
 				if (type.IsGenericType) {
 					foreach (Type argument in type.GetGenericArguments()) if (!IsAllowed(argument)) return false;
 					type = type.GetGenericTypeDefinition();
 				}
-				return type.IsPrimitive || type == typeof(string) || type.Assembly == typeof(ResourceLoader).Assembly || type.Namespace == "System.Collections.Generic";
+				return type.IsPrimitive || type == typeof(string) || type.Assembly == typeof(ResourceLoader).Assembly || type.Assembly == CallerAssembly || type.Namespace == "System.Collections.Generic";
 			}
 		}
 
@@ -645,7 +648,7 @@ namespace CyreRex.ResourceData {
 				return null;
 			}
 			Console.WriteLine("ResourceLoader.LoadFromFile(): Loading object from file: " + path);
-			object obj = JsonConvert.DeserializeObject(File.ReadAllText(path), GetJsonSerializerSettings());
+			object obj = JsonConvert.DeserializeObject(File.ReadAllText(path), GetJsonSerializerSettings(typeof(T).Assembly == typeof(object).Assembly ? null : typeof(T).Assembly));
 			wasLoaded = true;
 			return (T)obj;
 		}

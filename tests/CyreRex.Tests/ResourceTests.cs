@@ -124,19 +124,21 @@ namespace CyreRex.Tests
                     Assert.Equal(new[] { before.position0, before.position3 }, new[] { after.position0, after.position3 });
                 }
 
-                var data = new Dictionary<string, int> { { "runs", 3 } };
+                var data = new SaveSlot { Name = "slot", Runs = 3, Items = new List<string> { "d100" } };
                 Loader.Capture(() => ResourceLoader.SaveToFile(data, exportName));
-                Dictionary<string, int> loaded = null;
+                SaveSlot loaded = null;
                 bool wasLoaded = false;
-                Loader.Capture(() => loaded = ResourceLoader.LoadFromFile<Dictionary<string, int>>(exportName, out wasLoaded));
+                Loader.Capture(() => loaded = ResourceLoader.LoadFromFile<SaveSlot>(exportName, out wasLoaded));
                 Assert.True(wasLoaded);
-                Assert.Equal(data, loaded);
+                Assert.Equivalent(data, loaded, strict: true);
                 File.Delete(Path.Combine(ResourceLoader.FullPathResources, exportName + ".json"));
-                Loader.Capture(() => loaded = ResourceLoader.LoadFromFile<Dictionary<string, int>>(exportName, out wasLoaded));
+                Loader.Capture(() => loaded = ResourceLoader.LoadFromFile<SaveSlot>(exportName, out wasLoaded));
                 Assert.False(wasLoaded);
                 Assert.Null(loaded);
             }
             finally { Directory.Delete(dir, true); }
         }
+
+        public class SaveSlot { public string Name; public int Runs; public List<string> Items; }
     }
 }
