@@ -41,6 +41,7 @@ namespace CyreRex.Tests
                 foreach (Gun g in player.inventory.AllGuns.Except(guns).ToList()) player.inventory.RemoveGunFromInventory(g);
                 if (guns.Count > 0 && player.CurrentGun != guns[0]) { player.inventory.RemoveGunFromInventory(guns[0]); player.inventory.AddGunToInventory(guns[0], true); }
                 foreach (DebrisObject d in StaticReferenceManager.AllDebris.Except(debris).ToList()) d.TriggerDestruction();
+                player.stats.RecalculateStats(player);
                 Loader.Frames(1);
             }
         }
