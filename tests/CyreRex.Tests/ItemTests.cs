@@ -36,7 +36,7 @@ namespace CyreRex.Tests
             {
                 foreach (PickupObject p in player.passiveItems.Except(passives).Concat<PickupObject>(player.activeItems.Except(actives)).Concat(player.inventory.AllGuns.Except(guns)).ToList())
                     Object.Destroy(p.gameObject);
-                player.passiveItems.RemoveAll(p => !passives.Contains(p));
+                foreach (PassiveItem p in player.passiveItems.Except(passives).ToList()) p.Drop(player);
                 player.activeItems.RemoveAll(p => !actives.Contains(p));
                 foreach (Gun g in player.inventory.AllGuns.Except(guns).ToList()) player.inventory.RemoveGunFromInventory(g);
                 if (guns.Count > 0 && player.CurrentGun != guns[0]) { player.inventory.RemoveGunFromInventory(guns[0]); player.inventory.AddGunToInventory(guns[0], true); }
